@@ -1,4 +1,5 @@
 #pragma warning disable CS0162
+using System;
 using System.Reflection;
 using BoneLib;
 using BoneLib.BoneMenu;
