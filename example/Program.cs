@@ -3,6 +3,7 @@
 // floor) with the player wearing the Human crate, raises level-loaded, then reads one action a line
 // from standard input and runs frames at 90 per second. The mod's log lines print as they come, and
 // each sound the audio device plays prints a line.
+// Arguments: [UserData folder] [barcode of the avatar the player spawns wearing].
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -53,11 +54,15 @@ public static class Program
         warehouse.Install(new SpawnableCrate("MeldaNor.ErenTitanShifting.Spawnable.ErenShiftFX", "ErenShiftFX"));
         warehouse.Install(new SpawnableCrate("MeldaNor.ErenTitanShifting.Spawnable.ErenUnshiftFX", "ErenUnshiftFX"));
 
+        // The avatar the player spawns wearing: the Human crate unless the second argument names another.
+        string worn = args.Length > 1 ? args[1] : HumanBarcode;
+        if (!warehouse.HasCrate(new Barcode(worn))) warehouse.Install(new AvatarCrate(worn, worn, 1.8f, 80f, 100f));
+
         foreach (string mod in new[] { "LabFusion.dll", "ImpactRagdoll.dll", "ErenTitanShifter.dll" })
             Loader.Load(Path.Combine(AppContext.BaseDirectory, mod));
 
         AddBox("floor", new Vector3(0f, -0.5f, 0f), new Vector3(200f, 1f, 200f), false);
-        RigManager rig = Game.SpawnPlayer(Vector3.zero, HumanBarcode);
+        RigManager rig = Game.SpawnPlayer(Vector3.zero, worn);
         LevelObjects.Add(rig.gameObject);
         SetPose("left", "rest");
         SetPose("right", "rest");

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -10,48 +11,76 @@ using Xunit;
 namespace ErenTitanShifter.Tests;
 
 /// <summary>
-/// One run of the example host (the loader, the game and the player around the mod) on a script of
-/// actions, in its own process and its own UserData folder.
+/// The example host (the loader, the game and the player around the mod) run on a script of actions,
+/// in its own process and its own UserData folder. Run plays a whole script; Start/Do/End play one
+/// step at a time, so a test can change files between steps.
 /// </summary>
 public sealed class ExampleRun
 {
-    public string Root { get; }
-    public string UserData => Path.Combine(Root, "UserData");
-    public string Output { get; private set; } = string.Empty;
+    private Process _process;
+    private readonly StringBuilder _output = new StringBuilder();
 
-    public ExampleRun(string root = null)
+    public ExampleRun(string wearing = null)
     {
-        Root = root ?? Path.Combine(Path.GetTempPath(), "ets-" + Guid.NewGuid().ToString("N"));
+        Root = Path.Combine(Path.GetTempPath(), "ets-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(UserData);
+        Wearing = wearing;
     }
+
+    public string Root { get; }
+    public string Wearing { get; }
+    public string UserData => Path.Combine(Root, "UserData");
+    public string Sfx => Directory.CreateDirectory(Path.Combine(UserData, "ErenTitanShifter", "SFX")).FullName;
+    public string Vfx => Directory.CreateDirectory(Path.Combine(UserData, "ErenTitanShifter", "VFX")).FullName;
+    public string Cfg => File.ReadAllText(Path.Combine(UserData, "MelonPreferences.cfg"));
+    public string Output => _output.ToString();
 
     public static ExampleRun Of(params string[] lines) => new ExampleRun().Run(lines);
 
     public ExampleRun Run(params string[] lines)
     {
-        var info = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "ErenTitanShifter.Example.dll")}\" \"{UserData}\"")
+        Start();
+        _process.StandardInput.Write(string.Join("\n", lines) + "\n");
+        return End();
+    }
+
+    public ExampleRun Start()
+    {
+        string args = $"\"{Path.Combine(AppContext.BaseDirectory, "ErenTitanShifter.Example.dll")}\" \"{UserData}\"" + (Wearing == null ? string.Empty : $" {Wearing}");
+        _process = Process.Start(new ProcessStartInfo("dotnet", args) { RedirectStandardInput = true, RedirectStandardOutput = true })!;
+        _process.StandardInput.AutoFlush = true;
+        return this;
+    }
+
+    /// <summary>Plays the lines, then a status, and returns what was printed up to that status.</summary>
+    public string Do(params string[] lines)
+    {
+        _process.StandardInput.Write(string.Join("\n", lines.Append("status")) + "\n");
+        var step = new StringBuilder();
+        string line;
+        while ((line = _process.StandardOutput.ReadLine()) != null)
         {
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        using Process process = Process.Start(info)!;
-        var error = process.StandardError.ReadToEndAsync();
-        process.StandardInput.Write(string.Join("\n", lines) + "\nquit\n");
-        process.StandardInput.Close();
-        Output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        Assert.True(process.ExitCode == 0, Output + error.Result);
+            step.AppendLine(line);
+            if (line.StartsWith("EFFECTS", StringComparison.Ordinal)) break;
+        }
+        _output.Append(step);
+        return step.ToString();
+    }
+
+    public ExampleRun End()
+    {
+        _process.StandardInput.Write("quit\n");
+        _process.StandardInput.Close();
+        _output.Append(_process.StandardOutput.ReadToEnd());
+        _process.WaitForExit();
+        Assert.True(_process.ExitCode == 0, Output);
         return this;
     }
 
     public string[] Lines => Output.Split('\n').Select(l => l.TrimEnd('\r')).ToArray();
     public bool Has(string text) => Output.Contains(text, StringComparison.Ordinal);
     public int Count(string text) => Regex.Matches(Output, Regex.Escape(text)).Count;
-
-    /// <summary>The index of the first line holding the text, or -1.</summary>
     public int IndexOf(string text, int from = 0) => Array.FindIndex(Lines, from, l => l.Contains(text, StringComparison.Ordinal));
-
     public string Line(string text) => Lines.FirstOrDefault(l => l.Contains(text, StringComparison.Ordinal)) ?? string.Empty;
     public string LastLine(string text) => Lines.LastOrDefault(l => l.Contains(text, StringComparison.Ordinal)) ?? string.Empty;
 
@@ -65,7 +94,7 @@ public sealed class ExampleRun
         foreach (string text in texts) Assert.False(Has(text), $"unexpected \"{text}\" in:\n{Output}");
     }
 
-    /// <summary>The texts appear in this order.</summary>
+    /// <summary>The texts appear on lines in this order.</summary>
     public void InOrder(params string[] texts)
     {
         int at = 0;
@@ -77,5 +106,8 @@ public sealed class ExampleRun
         }
     }
 
-    public string Cfg => File.ReadAllText(Path.Combine(UserData, "MelonPreferences.cfg"));
+    /// <summary>The lines that make a finger bite with the right hand, and a Titan that has settled.</summary>
+    public static readonly string[] Bite = { "hand right mouth", "trigger right down", "wait 0.35", "trigger right up", "hand right rest" };
+    public static readonly string[] Titan = Bite.Append("wait 2.5").ToArray();
+    public static readonly string[] Nape = { "hand right nape", "wait 0.3", "trigger right down", "wait 0.6", "trigger right up", "hand right rest" };
 }
