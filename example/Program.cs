@@ -226,9 +226,10 @@ public static class Program
                 (BoneLib.BoneMenu.Menu.CurrentDialog != null ? "; dialog: " + BoneLib.BoneMenu.Menu.CurrentDialog.Title : string.Empty));
             return;
         }
-        int split = command.IndexOf(" = ", StringComparison.Ordinal);
+        // "path = value"; an empty value (a cleared text field) leaves "path =" once the line is trimmed.
+        int split = command.IndexOf(" =", StringComparison.Ordinal);
         string path = split < 0 ? command : command.Substring(0, split);
-        string value = split < 0 ? null : command.Substring(split + 3);
+        string value = split < 0 ? null : command.Substring(split + 2).TrimStart();
         Element element = Find(Page.Root, path) ?? Page.Root.Elements.OfType<PageLinkElement>().Select(l => Find(l.LinkedPage, path)).FirstOrDefault(e => e != null)
             ?? throw new ArgumentException("no menu item " + path);
         switch (element)
