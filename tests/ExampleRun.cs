@@ -20,12 +20,17 @@ public sealed class ExampleRun
     private Process _process;
     private readonly StringBuilder _output = new StringBuilder();
 
-    public ExampleRun(string wearing = null)
+    public ExampleRun(string wearing = null) : this(Path.Combine(Path.GetTempPath(), "ets-" + Guid.NewGuid().ToString("N")), wearing) { }
+
+    private ExampleRun(string root, string wearing)
     {
-        Root = Path.Combine(Path.GetTempPath(), "ets-" + Guid.NewGuid().ToString("N"));
+        Root = root;
         Directory.CreateDirectory(UserData);
         Wearing = wearing;
     }
+
+    /// <summary>A later run on the same UserData folder, as after quitting the game.</summary>
+    public ExampleRun Restart() => new ExampleRun(Root, Wearing);
 
     public string Root { get; }
     public string Wearing { get; }
