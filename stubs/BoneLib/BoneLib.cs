@@ -50,7 +50,6 @@ namespace BoneLib
     public sealed class PlayedSound
     {
         public AudioClip Clip;
-        public Vector3 Position;
         public AudioMixerGroup Mixer;
         public float Volume, Pitch;
     }
@@ -68,7 +67,7 @@ namespace BoneLib
         public static void PlayAtPoint(AudioClip clip, Vector3 position, AudioMixerGroup mixer, float volume = 1f, float pitch = 1f, float minDistance = 1f)
         {
             if (clip == null) return;
-            Played.Add(new PlayedSound { Clip = clip, Position = position, Mixer = mixer, Volume = volume, Pitch = pitch });
+            Played.Add(new PlayedSound { Clip = clip, Mixer = mixer, Volume = volume, Pitch = pitch });
         }
     }
 }

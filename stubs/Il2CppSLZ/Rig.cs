@@ -155,10 +155,8 @@ namespace Il2CppSLZ.Marrow
 
         public bool GetPrimaryInteractionButton() => TriggerDown;
 
-        /// <summary>The strength of the last haptic pulse sent to the controller.</summary>
-        public float LastHaptic { get; private set; }
-
-        public void Haptic(float strength) => LastHaptic = strength;
+        /// <summary>A pulse of the controller's motor, which the stand-in has no device to send to.</summary>
+        public void Haptic(float strength) { }
     }
 
     public sealed class Torso : MonoBehaviour

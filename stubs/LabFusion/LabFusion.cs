@@ -40,7 +40,7 @@ namespace LabFusion.RPC
         private static ushort _lastId;
         private static readonly Dictionary<ushort, GameObject> Spawned = new Dictionary<ushort, GameObject>();
 
-        public enum SpawnSource { Player, Server }
+        public enum SpawnSource { Player }
 
         public struct SpawnRequestInfo
         {

@@ -29,14 +29,10 @@ namespace MelonLoader
         {
             SystemType = type;
             Name = name;
-            Version = version;
-            Author = author;
         }
 
         public Type SystemType { get; }
         public string Name { get; }
-        public string Version { get; }
-        public string Author { get; }
     }
 
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]

@@ -39,11 +39,10 @@ namespace UnityEngine
         private float _startedAt = float.NaN;
 
         public AudioClip clip { get; set; }
-        public float pitch { get; set; } = 1f;
 
         public void Play() => _startedAt = Time.time;
 
-        public bool isPlaying => clip != null && !float.IsNaN(_startedAt) && Time.time - _startedAt < clip.length / Math.Max(0.01f, Math.Abs(pitch));
+        public bool isPlaying => clip != null && !float.IsNaN(_startedAt) && Time.time - _startedAt < clip.length;
     }
 }
 

@@ -22,7 +22,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public Il2CppStructArray(T[] items) { _items = (T[])items.Clone(); }
 
         public int Length => _items.Length;
-        public T this[int index] { get => _items[index]; set => _items[index] = value; }
+        public T this[int index] => _items[index];
 
         public static implicit operator Il2CppStructArray<T>(T[] items) => new Il2CppStructArray<T>(items);
     }

@@ -61,12 +61,10 @@ namespace UnityEngine
         internal GameObject(string name, bool inScene)
         {
             this.name = name;
-            InScene = inScene;
             transform = Attach(new Transform());
             if (inScene) Engine.Objects.Add(this);
         }
 
-        internal bool InScene { get; }
         public Transform transform { get; }
         public GameObject gameObject => this;
         internal IReadOnlyList<Component> Components => _components;

@@ -18,8 +18,6 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
 
         /// <summary>The rigidbody on this object or its nearest parent that has one.</summary>
@@ -63,8 +61,8 @@ namespace UnityEngine
 
     public static class Physics
     {
-        private static IEnumerable<Collider> Colliders(QueryTriggerInteraction triggers) =>
-            Engine.Live<Collider>().Where(c => c.enabled && !(c.isTrigger && triggers == QueryTriggerInteraction.Ignore));
+        // The stand-in's colliders are all solid, so the trigger option filters nothing.
+        private static IEnumerable<Collider> Colliders(QueryTriggerInteraction triggers) => Engine.Live<Collider>();
 
         /// <summary>Bounds are read from the transforms at query time, so they are always in sync.</summary>
         public static void SyncTransforms() { }

@@ -61,7 +61,6 @@ namespace UnityEngine
 
         public void SetPosition(int index, Vector3 position) => _positions[index] = position;
         public void SetPositions(Vector3[] positions) => Array.Copy(positions, _positions, Math.Min(positions.Length, _positions.Length));
-        public Vector3 GetPosition(int index) => _positions[index];
 
         protected internal override Component Copy()
         {
