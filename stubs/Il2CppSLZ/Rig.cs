@@ -60,7 +60,6 @@ namespace Il2CppSLZ.Marrow
             physicsRig.rightHand = MakeHand(headset, "RightHand");
 
             rig.Wear((AvatarCrate)AssetWarehouse.Instance.Find(new Barcode(avatarBarcode)));
-            rig.health.curr_Health = rig.health.max_Health;
             _player = rig;
             return rig;
         }
