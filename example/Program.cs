@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using BoneLib.BoneMenu;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Warehouse;
@@ -58,8 +59,9 @@ public static class Program
         string worn = args.Length > 1 ? args[1] : HumanBarcode;
         if (!warehouse.HasCrate(new Barcode(worn))) warehouse.Install(new AvatarCrate(worn, worn, 1.8f, 80f, 100f));
 
+        // The loader loads every mod it finds beside it.
         foreach (string mod in new[] { "LabFusion.dll", "ImpactRagdoll.dll", "ErenTitanShifter.dll" })
-            Loader.Load(Path.Combine(AppContext.BaseDirectory, mod));
+            if (File.Exists(Path.Combine(AppContext.BaseDirectory, mod))) Loader.Load(Path.Combine(AppContext.BaseDirectory, mod));
 
         AddBox("floor", new Vector3(0f, -0.5f, 0f), new Vector3(200f, 1f, 200f), false);
         RigManager rig = Game.SpawnPlayer(Vector3.zero, worn);
@@ -118,7 +120,8 @@ public static class Program
                 rig.physicsRig.RagdollRig();
                 break;
             case "lock":
-                ImpactRagdoll.Core.lockUnragdoll = OnOff(w[1], "on", "off");
+                try { SetImpactRagdollLock(OnOff(w[1], "on", "off")); }
+                catch (FileNotFoundException) { Console.WriteLine("ImpactRagdoll is not loaded."); }
                 break;
             case "fusion":
                 LabFusion.Network.NetworkInfo.HasServer = OnOff(w[1], "on", "off");
@@ -206,7 +209,7 @@ public static class Program
         Console.WriteLine($"STATUS avatar={rig.AvatarCrate.Barcode.ID} health={health.curr_Health:0.#}/{health.max_Health:0.#} " +
             $"rig={rig.transform.position} torsoShutdown={rig.physicsRig.torso.shutdown} ballLoco={rig.physicsRig.ballLocoEnabled} " +
             $"arms={rig.physicsRig.leftHand.physHand.armInternalMult:0.###}/{rig.physicsRig.rightHand.physHand.armInternalMult:0.###} " +
-            $"agility={rig.avatar._agility:0.###} lock={ImpactRagdoll.Core.lockUnragdoll} fusion={LabFusion.Network.NetworkInfo.HasServer}");
+            $"agility={rig.avatar._agility:0.###} lock={ImpactRagdollLock()} fusion={LabFusion.Network.NetworkInfo.HasServer}");
         var effects = Engine.Roots.Where(o => !LevelObjects.Contains(o)).Select(o =>
         {
             int particles = o.GetComponentsInChildren<ParticleSystem>(true).Sum(p => p.particleCount);
@@ -215,6 +218,19 @@ public static class Program
             return $"{o.name}{children}{(particles > 0 ? $"[{particles}]" : string.Empty)}@{o.transform.position}";
         });
         Console.WriteLine("EFFECTS " + string.Join(" ", effects));
+    }
+
+    // ImpactRagdoll is touched only in these two, so the host still runs when that mod is absent.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void SetImpactRagdollLock(bool on) => ImpactRagdoll.Core.lockUnragdoll = on;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static bool ReadImpactRagdollLock() => ImpactRagdoll.Core.lockUnragdoll;
+
+    private static string ImpactRagdollLock()
+    {
+        try { return ReadImpactRagdollLock().ToString(); }
+        catch (FileNotFoundException) { return "absent"; }
     }
 
     private static void Menu(string command)

@@ -20,17 +20,31 @@ public sealed class ExampleRun
     private Process _process;
     private readonly StringBuilder _output = new StringBuilder();
 
-    public ExampleRun(string wearing = null) : this(Path.Combine(Path.GetTempPath(), "ets-" + Guid.NewGuid().ToString("N")), wearing) { }
+    public ExampleRun(string wearing = null) : this(Path.Combine(Path.GetTempPath(), "ets-" + Guid.NewGuid().ToString("N")), wearing, AppContext.BaseDirectory) { }
 
-    private ExampleRun(string root, string wearing)
+    private ExampleRun(string root, string wearing, string bin)
     {
         Root = root;
         Directory.CreateDirectory(UserData);
         Wearing = wearing;
+        Bin = bin;
     }
 
+    /// <summary>The folder the example runs from, with the mods beside it.</summary>
+    public string Bin { get; }
+
     /// <summary>A later run on the same UserData folder, as after quitting the game.</summary>
-    public ExampleRun Restart() => new ExampleRun(Root, Wearing);
+    public ExampleRun Restart() => new ExampleRun(Root, Wearing, Bin);
+
+    /// <summary>A run from a copy of the example's folder that lacks one mod's assembly.</summary>
+    public static ExampleRun Without(string assembly)
+    {
+        var run = new ExampleRun();
+        string bin = Directory.CreateDirectory(Path.Combine(run.Root, "bin")).FullName;
+        foreach (string file in Directory.GetFiles(AppContext.BaseDirectory).Where(f => Path.GetFileName(f) != assembly))
+            File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
+        return new ExampleRun(run.Root, null, bin);
+    }
 
     public string Root { get; }
     public string Wearing { get; }
@@ -51,7 +65,7 @@ public sealed class ExampleRun
 
     public ExampleRun Start()
     {
-        string args = $"\"{Path.Combine(AppContext.BaseDirectory, "ErenTitanShifter.Example.dll")}\" \"{UserData}\"" + (Wearing == null ? string.Empty : $" {Wearing}");
+        string args = $"\"{Path.Combine(Bin, "ErenTitanShifter.Example.dll")}\" \"{UserData}\"" + (Wearing == null ? string.Empty : $" {Wearing}");
         _process = Process.Start(new ProcessStartInfo("dotnet", args) { RedirectStandardInput = true, RedirectStandardOutput = true })!;
         _process.StandardInput.AutoFlush = true;
         return this;

@@ -109,4 +109,13 @@ public class FusionTests
         var idle = ExampleRun.Of("lock on", "wait 0.5", "lock off", "wait 1");
         idle.Contains("Post-avatar ragdoll recovery complete (ImpactRagdoll release watchdog)");
     }
+
+    [Fact]
+    public void Without_the_ImpactRagdoll_assembly_recovery_runs_without_waiting()
+    {
+        var run = ExampleRun.Without("ImpactRagdoll.dll").Run(Script(ExampleRun.Titan, new[] { "ragdoll" }, ExampleRun.Nape, new[] { "wait 1", "status" }));
+
+        run.InOrder("State -> HUMAN", "Post-avatar ragdoll recovery complete (post-unshift: deliberate armed nape gesture)", "lock=absent");
+        run.Lacks("ImpactRagdoll lock detected");
+    }
 }
