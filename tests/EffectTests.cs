@@ -70,7 +70,7 @@ public class EffectTests
     }
 
     [Fact]
-    public void External_emission_stops_at_its_cap_and_the_instance_goes_once_its_particles_die()
+    public void External_emission_stops_at_its_cap_and_the_instance_goes_once_its_particles_die_or_at_the_hard_cleanup()
     {
         string[] Tease(string cap) => new[] { "menu External VFX/Max Emission (s) = " + cap, "menu Damage & Pressure/Test Shift Tease", "wait 3", "status", "wait 4", "status" };
 
@@ -80,6 +80,10 @@ public class EffectTests
 
         var longer = WithBundle("Eren_TeaseFX").Run(Tease("4.5"));
         Assert.Contains("Eren_TeaseFX", longer.LastLine("EFFECTS"));
+
+        var hard = WithBundle("Eren_TeaseFX").Run(new[] { "menu External VFX/Hard Cleanup (s) = 2" }.Concat(Tease("20")).ToArray());
+        Assert.Contains("Eren_TeaseFX", hard.Line("EFFECTS"));
+        Assert.DoesNotContain("Eren_TeaseFX", hard.LastLine("EFFECTS"));
     }
 
     [Fact]
