@@ -53,19 +53,20 @@ namespace MelonLoader
 
     public static class MelonLogger
     {
-        private static bool _started;
+        private static string _logPath;
 
-        /// <summary>Each line goes to the console and to MelonLoader/Latest.log beside UserData.</summary>
+        /// <summary>Each line goes to the console and to MelonLoader/Latest.log beside UserData, begun anew each run.</summary>
         internal static void Write(string source, string level, string text)
         {
             string line = $"[{DateTime.Now:HH:mm:ss.fff}] [{source}] {(level == null ? string.Empty : "[" + level + "] ")}{text}";
             Console.WriteLine(line);
-            string folder = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(MelonEnvironment.UserDataDirectory)), "MelonLoader");
-            Directory.CreateDirectory(folder);
-            string path = Path.Combine(folder, "Latest.log");
-            if (_started) File.AppendAllText(path, line + Environment.NewLine);
-            else File.WriteAllText(path, line + Environment.NewLine);
-            _started = true;
+            if (_logPath == null)
+            {
+                string folder = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(MelonEnvironment.UserDataDirectory)), "MelonLoader");
+                _logPath = Path.Combine(Directory.CreateDirectory(folder).FullName, "Latest.log");
+                File.WriteAllText(_logPath, string.Empty);
+            }
+            File.AppendAllText(_logPath, line + Environment.NewLine);
         }
 
         public sealed class Instance

@@ -114,9 +114,9 @@ namespace UnityEngine
                     float mid = (lo + hi) * 0.5f;
                     if (Gap(mid) <= 0f) hi = mid; else lo = mid;
                 }
-                Vector3 a = point1 + dir * hi, c = point2 + dir * hi;
-                Vector3 onBox = b.ClosestPoint(ClosestOnSegment(a, c, b));
-                hits.Add(new RaycastHit { distance = hi, point = onBox, normal = (ClosestOnSegment(a, c, b) - onBox).normalized, collider = collider });
+                Vector3 onSegment = ClosestOnSegment(point1 + dir * hi, point2 + dir * hi, b);
+                Vector3 onBox = b.ClosestPoint(onSegment);
+                hits.Add(new RaycastHit { distance = hi, point = onBox, normal = (onSegment - onBox).normalized, collider = collider });
             }
             return hits.ToArray();
         }
