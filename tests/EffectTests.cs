@@ -7,8 +7,6 @@ namespace ErenTitanShifter.Tests;
 
 public class EffectTests
 {
-    private static string[] Script(params string[][] parts) => parts.SelectMany(p => p).ToArray();
-
     private static ExampleRun WithBundle(params string[] prefabs)
     {
         var run = new ExampleRun();
@@ -36,7 +34,7 @@ public class EffectTests
     [Fact]
     public void The_external_bundle_supplies_the_shift_effects_that_follow_the_anchor()
     {
-        var run = WithBundle("Eren_ShiftBlastFX", "Eren_TitanArrivalFX/Steam_Linger").Run(Script(
+        var run = WithBundle("Eren_ShiftBlastFX", "Eren_TitanArrivalFX/Steam_Linger").Run(ExampleRun.Script(
             ExampleRun.Titan, new[] { "status", "menu Debug/Keyboard Debug Keys = true", "key Y", "wait 2" }, ExampleRun.Titan));
 
         run.InOrder("SHIFT requested (finger bite)", "Loaded external VFX bundle: ",
@@ -51,7 +49,7 @@ public class EffectTests
         var alias = WithBundle("ShiftFX").Run(ExampleRun.Titan);
         alias.Contains("External VFX slot 'shift_blast' -> prefab 'ShiftFX'");
 
-        var off = WithBundle("Eren_ShiftBlastFX").Run(Script(new[] { "menu External VFX/External VFX Enabled = false" }, ExampleRun.Titan));
+        var off = WithBundle("Eren_ShiftBlastFX").Run(ExampleRun.Script(new[] { "menu External VFX/External VFX Enabled = false" }, ExampleRun.Titan));
         off.Contains("PROCEDURAL steam fallback spawned");
         off.Lacks("Loaded external VFX bundle");
     }
@@ -95,7 +93,7 @@ public class EffectTests
         Assert.Contains("ErenHealing_Steam", procedural);
         Assert.DoesNotContain("Steam_Linger", procedural);
 
-        string[] blocked = Script(new[] { "box ceiling 0 3.1 0 40 0.2 40" }, ExampleRun.Bite, new[] { "status" });
+        string[] blocked = ExampleRun.Script(new[] { "box ceiling 0 3.1 0 40 0.2 40" }, ExampleRun.Bite, new[] { "status" });
         var authored = WithBundle("Eren_ShiftBlastFX/Steam_Linger").Run(blocked);
         authored.Lacks("no authored Steam_Linger child was available");
         Assert.Contains("ErenHealing_Steam_Linger", authored.LastLine("EFFECTS"));

@@ -39,11 +39,11 @@ public sealed class ExampleRun
     /// <summary>A run from a copy of the example's folder that lacks one mod's assembly.</summary>
     public static ExampleRun Without(string assembly)
     {
-        var run = new ExampleRun();
-        string bin = Directory.CreateDirectory(Path.Combine(run.Root, "bin")).FullName;
+        string root = Path.Combine(Path.GetTempPath(), "ets-" + Guid.NewGuid().ToString("N"));
+        string bin = Directory.CreateDirectory(Path.Combine(root, "bin")).FullName;
         foreach (string file in Directory.GetFiles(AppContext.BaseDirectory).Where(f => Path.GetFileName(f) != assembly))
             File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
-        return new ExampleRun(run.Root, null, bin);
+        return new ExampleRun(root, null, bin);
     }
 
     public string Root { get; }
@@ -124,6 +124,9 @@ public sealed class ExampleRun
             at = found;
         }
     }
+
+    /// <summary>One script made of several parts, in order.</summary>
+    public static string[] Script(params string[][] parts) => parts.SelectMany(p => p).ToArray();
 
     /// <summary>The lines that make a finger bite with the right hand, and a Titan that has settled.</summary>
     public static readonly string[] Bite = { "hand right mouth", "trigger right down", "wait 0.35", "trigger right up", "hand right rest" };

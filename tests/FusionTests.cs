@@ -5,12 +5,10 @@ namespace ErenTitanShifter.Tests;
 
 public class FusionTests
 {
-    private static string[] Script(params string[][] parts) => parts.SelectMany(p => p).ToArray();
-
     [Fact]
     public void In_a_session_the_shift_spawns_network_FX_that_follows_and_is_despawned()
     {
-        var run = ExampleRun.Of(Script(new[] { "fusion on" }, ExampleRun.Titan, new[] { "status", "wait 5", "status", "wait 1", "status" }));
+        var run = ExampleRun.Of(ExampleRun.Script(new[] { "fusion on" }, ExampleRun.Titan, new[] { "status", "wait 5", "status", "wait 1", "status" }));
 
         run.InOrder("SHIFT requested (finger bite)",
             "Fusion network FX requested: MeldaNor.ErenTitanShifting.Spawnable.ErenShiftFX",
@@ -30,7 +28,7 @@ public class FusionTests
     [Fact]
     public void In_a_session_the_unshift_spawns_its_own_network_FX()
     {
-        var run = ExampleRun.Of(Script(ExampleRun.Titan, new[] { "fusion on" }, ExampleRun.Nape, new[] { "wait 6.5" }));
+        var run = ExampleRun.Of(ExampleRun.Script(ExampleRun.Titan, new[] { "fusion on" }, ExampleRun.Nape, new[] { "wait 6.5" }));
 
         run.InOrder("UNSHIFT requested (deliberate armed nape gesture)",
             "Fusion network FX requested: MeldaNor.ErenTitanShifting.Spawnable.ErenUnshiftFX",
@@ -43,7 +41,7 @@ public class FusionTests
     [Fact]
     public void Without_a_session_crate_bridge_or_barcode_the_local_sequence_plays()
     {
-        string[] Shift(params string[] setup) => Script(setup, ExampleRun.Titan);
+        string[] Shift(params string[] setup) => ExampleRun.Script(setup, ExampleRun.Titan);
 
         ExampleRun.Of(Shift()).Lacks("Fusion network FX");
         var missing = ExampleRun.Of(Shift("fusion on", "crate MeldaNor.ErenTitanShifting.Spawnable.ErenShiftFX none"));
@@ -95,13 +93,13 @@ public class FusionTests
     [Fact]
     public void ImpactRagdoll_lock_defers_rig_recovery_until_release_or_the_failsafe()
     {
-        var released = ExampleRun.Of(Script(ExampleRun.Titan, new[] { "ragdoll", "lock on" }, ExampleRun.Nape, new[] { "wait 2", "status", "lock off", "wait 1", "status" }));
+        var released = ExampleRun.Of(ExampleRun.Script(ExampleRun.Titan, new[] { "ragdoll", "lock on" }, ExampleRun.Nape, new[] { "wait 2", "status", "lock off", "wait 1", "status" }));
         released.InOrder("State -> HUMAN",
             "ImpactRagdoll lock detected (post-unshift: deliberate armed nape gesture); deferring Eren rig recovery until its down-time ends.",
             "ballLoco=False", "ImpactRagdoll released ragdoll ownership (post-unshift: deliberate armed nape gesture).",
             "Post-avatar ragdoll recovery complete (post-unshift: deliberate armed nape gesture)", "ballLoco=True");
 
-        var stale = ExampleRun.Of(Script(new[] { "lock on" }, ExampleRun.Titan, new[] { "wait 10", "status" }));
+        var stale = ExampleRun.Of(ExampleRun.Script(new[] { "lock on" }, ExampleRun.Titan, new[] { "wait 10", "status" }));
         stale.InOrder("ImpactRagdoll lock detected (Titan rig refresh: post-shift: finger bite)",
             "ImpactRagdoll lock exceeded 10.0s during Titan rig refresh: post-shift: finger bite; failsafe released the stale lock.",
             "Titan rig refresh HARD pass: ShutdownRig.", "lock=False");
@@ -113,7 +111,7 @@ public class FusionTests
     [Fact]
     public void Without_the_ImpactRagdoll_assembly_recovery_runs_without_waiting()
     {
-        var run = ExampleRun.Without("ImpactRagdoll.dll").Run(Script(ExampleRun.Titan, new[] { "ragdoll" }, ExampleRun.Nape, new[] { "wait 1", "status" }));
+        var run = ExampleRun.Without("ImpactRagdoll.dll").Run(ExampleRun.Script(ExampleRun.Titan, new[] { "ragdoll" }, ExampleRun.Nape, new[] { "wait 1", "status" }));
 
         run.InOrder("State -> HUMAN", "Post-avatar ragdoll recovery complete (post-unshift: deliberate armed nape gesture)", "lock=absent");
         run.Lacks("ImpactRagdoll lock detected");

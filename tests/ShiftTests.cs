@@ -5,12 +5,10 @@ namespace ErenTitanShifter.Tests;
 
 public class ShiftTests
 {
-    private static string[] Script(params string[][] parts) => parts.SelectMany(p => p).ToArray();
-
     [Fact]
     public void Finger_bite_shifts_into_the_Titan_through_the_avatar_swap()
     {
-        var run = ExampleRun.Of(Script(ExampleRun.Titan, new[] { "status" }));
+        var run = ExampleRun.Of(ExampleRun.Script(ExampleRun.Titan, new[] { "status" }));
 
         run.InOrder(
             "SHIFT requested (finger bite)",
@@ -42,7 +40,7 @@ public class ShiftTests
     [Fact]
     public void Armed_nape_hold_unshifts_back_to_the_Human()
     {
-        var run = ExampleRun.Of(Script(ExampleRun.Titan, new[] { "hand left nape", "wait 0.3", "trigger left down", "wait 0.6", "trigger left up", "wait 2", "status" }));
+        var run = ExampleRun.Of(ExampleRun.Script(ExampleRun.Titan, new[] { "hand left nape", "wait 0.3", "trigger left down", "wait 0.6", "trigger left up", "wait 2", "status" }));
 
         run.InOrder("NAPE zone acquired (LEFT controller)", "NAPE armed (LEFT)", "NAPE commit started (LEFT)",
             "UNSHIFT requested (deliberate armed nape gesture)", "State -> HUMAN");
@@ -52,21 +50,21 @@ public class ShiftTests
     [Fact]
     public void Nape_needs_a_free_hand_an_up_trigger_on_entry_and_a_settled_arm()
     {
-        var triggerFirst = ExampleRun.Of(Script(ExampleRun.Titan, new[] { "trigger right down", "hand right nape", "wait 1.5" }));
+        var triggerFirst = ExampleRun.Of(ExampleRun.Script(ExampleRun.Titan, new[] { "trigger right down", "hand right nape", "wait 1.5" }));
         triggerFirst.Contains("NAPE zone acquired (RIGHT controller)");
         triggerFirst.Lacks("NAPE armed", "UNSHIFT requested");
 
-        var holding = ExampleRun.Of(Script(ExampleRun.Titan, new[] { "hold right sword" }, ExampleRun.Nape, new[] { "wait 1" }));
+        var holding = ExampleRun.Of(ExampleRun.Script(ExampleRun.Titan, new[] { "hold right sword" }, ExampleRun.Nape, new[] { "wait 1" }));
         holding.Lacks("NAPE armed", "UNSHIFT requested");
 
-        var tooQuick = ExampleRun.Of(Script(ExampleRun.Titan, new[] { "hand right nape", "wait 0.05", "trigger right down", "wait 1" }));
+        var tooQuick = ExampleRun.Of(ExampleRun.Script(ExampleRun.Titan, new[] { "hand right nape", "wait 0.05", "trigger right down", "wait 1" }));
         tooQuick.Lacks("NAPE armed", "UNSHIFT requested");
     }
 
     [Fact]
     public void A_brief_exit_from_the_nape_zone_keeps_it_within_the_grace()
     {
-        string[] Exit(string seconds) => Script(ExampleRun.Titan, new[] { "hand right nape", "wait 0.3", "hand right rest", "wait " + seconds, "hand right nape", "trigger right down", "wait 0.7" });
+        string[] Exit(string seconds) => ExampleRun.Script(ExampleRun.Titan, new[] { "hand right nape", "wait 0.3", "hand right rest", "wait " + seconds, "hand right nape", "trigger right down", "wait 0.7" });
 
         ExampleRun.Of(Exit("0.2")).Contains("UNSHIFT requested (deliberate armed nape gesture)");
         ExampleRun.Of(Exit("0.7")).Lacks("UNSHIFT requested");
@@ -88,7 +86,7 @@ public class ShiftTests
     {
         ExampleRun.Of("menu Debug/Run Rig Refresh Now").Contains("RIG REFRESH TEST: manual refresh requires the Attack Titan to be the current avatar.");
 
-        var run = ExampleRun.Of(Script(ExampleRun.Titan, new[] { "menu Debug/Rig Refresh Hard Reset = false", "menu Debug/Run Rig Refresh Now", "wait 0.5" }));
+        var run = ExampleRun.Of(ExampleRun.Script(ExampleRun.Titan, new[] { "menu Debug/Rig Refresh Hard Reset = false", "menu Debug/Run Rig Refresh Now", "wait 0.5" }));
         run.InOrder("Titan rig refresh scheduled (manual BoneMenu test): mode=GENTLE, delay=0.00s",
             "Titan rig refresh GENTLE pass: TurnOnRig -> UnRagdollRig.",
             "Titan rig refresh GENTLE settle pass complete.",
@@ -100,7 +98,7 @@ public class ShiftTests
     public void A_missing_crate_or_a_failed_swap_leaves_the_Human_free_to_try_again()
     {
         const string titan = "MeldaNor.ErenTitanShifting.Avatar.AttackTitan";
-        var run = ExampleRun.Of(Script(
+        var run = ExampleRun.Of(ExampleRun.Script(
             new[] { $"crate {titan} none" }, ExampleRun.Bite, new[] { "wait 1", "status" },
             new[] { $"crate {titan} spawnable" }, ExampleRun.Bite, new[] { "wait 7", "status" },
             new[] { $"crate {titan} avatar 5.5 800 590" }, ExampleRun.Titan, new[] { "status" }));
