@@ -144,6 +144,12 @@ public static class Program
                 else BoneLib.BoneMenu.Menu.CurrentDialog.Answer(OnOff(w[1], "yes", "no"));
                 break;
             case "level":
+                // As in the game, loading a level spawns the player afresh, wearing the same avatar at full health.
+                LevelObjects.Remove(rig.gameObject);
+                UnityEngine.Object.Destroy(rig.gameObject);
+                LevelObjects.Add(Game.SpawnPlayer(rig.transform.position, rig.AvatarCrate.Barcode.ID).gameObject);
+                SetPose("left", "rest");
+                SetPose("right", "rest");
                 Game.LoadLevel("Example Level");
                 break;
             case "status":

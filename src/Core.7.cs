@@ -129,6 +129,7 @@ public sealed partial class Core : MelonMod
     /// </summary>
     private void ResetRuntimeState()
     {
+        _form = ErenForm.Other;
         _changingForm = false;
         _pendingAvatarBarcode = string.Empty;
 

@@ -45,8 +45,13 @@ public class LoadingTests
     [Fact]
     public void Level_load_sets_the_form_from_the_worn_avatar()
     {
+        // Once as the avatar is put on at spawn, then once for each level load.
         var human = ExampleRun.Of("level", "wait 0.5");
-        Assert.Equal(1, human.Count("State -> HUMAN"));
+        Assert.Equal(3, human.Count("State -> HUMAN"));
+
+        // A level reloaded as the Titan spawns a fresh rig at native health, which the mod scales again.
+        var titan = ExampleRun.Of(ExampleRun.Script(ExampleRun.Titan, new[] { "level", "wait 0.5", "status" }));
+        Assert.Contains("avatar=MeldaNor.ErenTitanShifting.Avatar.AttackTitan health=1770/1770", titan.LastLine("STATUS"));
 
         var other = new ExampleRun("Someone.Else.Avatar").Run("level", "wait 0.5", "key T", "wait 1");
         other.Contains("initialized.");

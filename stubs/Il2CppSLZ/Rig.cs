@@ -59,8 +59,8 @@ namespace Il2CppSLZ.Marrow
             physicsRig.leftHand = MakeHand(headset, "LeftHand");
             physicsRig.rightHand = MakeHand(headset, "RightHand");
 
-            rig.Wear((AvatarCrate)AssetWarehouse.Instance.Find(new Barcode(avatarBarcode)));
             _player = rig;
+            rig.Wear((AvatarCrate)AssetWarehouse.Instance.Find(new Barcode(avatarBarcode)));
             return rig;
         }
 
