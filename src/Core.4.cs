@@ -795,7 +795,10 @@ namespace ErenTitanShifter
             for (int i = 0; i < hits.Length; i++)
             {
                 Collider collider = hits[i].collider;
-                if (collider == null || IsLocalPlayerCollider(collider))
+                // A surface more than TitanClearanceMaxRelocationGroundDelta above the sample is a
+                // ceiling or overhang over the feet, not the ground under them.
+                if (collider == null || IsLocalPlayerCollider(collider) ||
+                    hits[i].point.y > sample.y + TitanClearanceMaxRelocationGroundDelta)
                 {
                     continue;
                 }

@@ -31,6 +31,10 @@ public class SpaceTests
         Assert.Equal(1, run.Count("no authored Steam_Linger child was available"));
         run.Lacks("SHIFT requested", "Avatar swap dispatched");
         run.Contains("STATUS avatar=MeldaNor.ErenTitanShifting.Avatar.ErenShiftable");
+
+        // A ceiling whose top lies within the ground ray's reach is not taken for the ground.
+        ExampleRun.Of("box ceiling 0 2.3 0 40 0.2 40", "menu Shift Safety/Test Titan Fit")
+            .Contains("TITAN FIT TEST: FAIL. no Titan-sized volume was available within 1.35 m; nearest checks remained blocked by 'ceiling'");
     }
 
     [Fact]
