@@ -64,10 +64,7 @@ public static class Program
             if (File.Exists(Path.Combine(AppContext.BaseDirectory, mod))) Loader.Load(Path.Combine(AppContext.BaseDirectory, mod));
 
         AddBox("floor", new Vector3(0f, -0.5f, 0f), new Vector3(200f, 1f, 200f), false);
-        RigManager rig = Game.SpawnPlayer(Vector3.zero, worn);
-        LevelObjects.Add(rig.gameObject);
-        SetPose("left", "rest");
-        SetPose("right", "rest");
+        SpawnPlayer(Vector3.zero, worn);
         Game.LoadLevel("Example Level");
         PrintSounds();
 
@@ -147,9 +144,7 @@ public static class Program
                 // As in the game, loading a level spawns the player afresh, wearing the same avatar at full health.
                 LevelObjects.Remove(rig.gameObject);
                 UnityEngine.Object.Destroy(rig.gameObject);
-                LevelObjects.Add(Game.SpawnPlayer(rig.transform.position, rig.AvatarCrate.Barcode.ID).gameObject);
-                SetPose("left", "rest");
-                SetPose("right", "rest");
+                SpawnPlayer(rig.transform.position, rig.AvatarCrate.Barcode.ID);
                 Game.LoadLevel("Example Level");
                 break;
             case "status":
@@ -170,6 +165,14 @@ public static class Program
 
     private static bool OnOff(string word, string yes, string no) =>
         word == yes ? true : word == no ? false : throw new FormatException();
+
+    /// <summary>The game spawns the player wearing that avatar, hands down at the side.</summary>
+    private static void SpawnPlayer(Vector3 at, string barcode)
+    {
+        LevelObjects.Add(Game.SpawnPlayer(at, barcode).gameObject);
+        SetPose("left", "rest");
+        SetPose("right", "rest");
+    }
 
     private static GameObject Level(GameObject go)
     {
