@@ -76,6 +76,8 @@ namespace ErenTitanShifter
                 ? 1f
                 : (_form == ErenForm.Titan ? Mathf.Clamp(_titanVfxScale.Value, 1f, 8f) : 1f);
             Vector3 pos = GetEffectAnchor(visualScale);
+            // As at the start of a shift, an earlier safety abort must not cancel this test's effect.
+            if (becomingTitan) _cancelNextFusionShiftFxSpawnForSafety = false;
             // Accepted means only that NetworkAssetSpawner.Spawn was invoked without throwing. The
             // entity and its cleanup arrive later through the spawn callback.
             bool accepted = TrySpawnFusionNetworkFx(barcode, pos, Quaternion.identity, Mathf.Clamp(lifetime, 1f, 30f), becomingTitan);

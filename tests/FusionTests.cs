@@ -88,6 +88,11 @@ public class FusionTests
             "Fusion shift FX entity 1 despawned early: late spawn callback arrived after Titan safety abort.");
         late.Lacks("Fusion FX spawned as entity", "Avatar swap dispatched");
         Assert.Equal("EFFECTS ", late.LastLine("EFFECTS"));
+
+        var local = ExampleRun.Of("hand right mouth", "trigger right down", "wait 0.3", "box ceiling 0 2.3 0 40 0.2 40", "wait 0.5",
+            "fusion on", "menu Fusion/Test Network Shift FX", "wait 1");
+        local.InOrder("SHIFT BLOCKED - TITAN WILL NOT FIT (finger bite): pre-blast:", "Fusion FX spawned as entity 1; follow=enabled, cleanup in 8.0s.");
+        local.Lacks("despawned early");
     }
 
     [Fact]
