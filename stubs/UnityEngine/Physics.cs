@@ -99,16 +99,9 @@ namespace UnityEngine
                     hits.Add(new RaycastHit { distance = 0f, point = Vector3.zero, normal = -dir, collider = collider });
                     continue;
                 }
-                float lo = 0f, hi = maxDistance;
-                for (int i = 0; i < 40; i++)
-                {
-                    float m1 = lo + (hi - lo) / 3f, m2 = hi - (hi - lo) / 3f;
-                    if (Gap(m1) <= Gap(m2)) hi = m2; else lo = m1;
-                }
-                float closest = (lo + hi) * 0.5f;
+                float closest = ArgMin(Gap, 0f, maxDistance);
                 if (Gap(closest) > 0f) continue;
-                lo = 0f;
-                hi = closest;
+                float lo = 0f, hi = closest;
                 for (int i = 0; i < 40; i++)
                 {
                     float mid = (lo + hi) * 0.5f;
@@ -148,18 +141,20 @@ namespace UnityEngine
             return true;
         }
 
-        /// <summary>The point of the segment nearest the box (the distance to a box is convex along it).</summary>
-        private static Vector3 ClosestOnSegment(Vector3 a, Vector3 b, Bounds box)
+        /// <summary>Where a function convex on [lo, hi] is least, by ternary search.</summary>
+        private static float ArgMin(Func<float, float> f, float lo, float hi)
         {
-            float lo = 0f, hi = 1f;
             for (int i = 0; i < 40; i++)
             {
                 float m1 = lo + (hi - lo) / 3f, m2 = hi - (hi - lo) / 3f;
-                Vector3 p1 = Vector3.Lerp(a, b, m1), p2 = Vector3.Lerp(a, b, m2);
-                if ((box.ClosestPoint(p1) - p1).sqrMagnitude <= (box.ClosestPoint(p2) - p2).sqrMagnitude) hi = m2; else lo = m1;
+                if (f(m1) <= f(m2)) hi = m2; else lo = m1;
             }
-            return Vector3.Lerp(a, b, (lo + hi) * 0.5f);
+            return (lo + hi) * 0.5f;
         }
+
+        /// <summary>The point of the segment nearest the box (the distance to a box is convex along it).</summary>
+        private static Vector3 ClosestOnSegment(Vector3 a, Vector3 b, Bounds box) =>
+            Vector3.Lerp(a, b, ArgMin(t => { Vector3 p = Vector3.Lerp(a, b, t); return (box.ClosestPoint(p) - p).sqrMagnitude; }, 0f, 1f));
 
         private static float SegmentBoxDistance(Vector3 a, Vector3 b, Bounds box)
         {
