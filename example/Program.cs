@@ -93,7 +93,7 @@ public static class Program
         switch (w[0])
         {
             case "wait":
-                for (int i = Mathf.RoundToInt(float.Parse(w[1]) / FrameSeconds); i > 0; i--) Frame();
+                for (int i = Mathf.RoundToInt(F(w[1]) / FrameSeconds); i > 0; i--) Frame();
                 break;
             case "hand":
                 SetPose(w[1], w[2]);
@@ -111,7 +111,7 @@ public static class Program
                 Frame();
                 break;
             case "damage":
-                ((Player_Health)rig.health).TAKEDAMAGE(float.Parse(w[1]));
+                ((Player_Health)rig.health).TAKEDAMAGE(F(w[1]));
                 break;
             case "ragdoll":
                 rig.physicsRig.RagdollRig();
