@@ -20,35 +20,36 @@ namespace BoneLib.BoneMenu
         }
     }
 
-    public sealed class BoolElement : Element
+    /// <summary>An element holding one value; setting it reports the new value to the mod.</summary>
+    public abstract class ValueElement<T> : Element
     {
-        private readonly Action<bool> _callback;
-        internal BoolElement(string name, Color color, bool value, Action<bool> callback) : base(name, color) { Value = value; _callback = callback; }
-        public bool Value { get; private set; }
-        public void SetValue(bool value) { Value = value; _callback?.Invoke(value); }
+        private readonly Action<T> _callback;
+        protected ValueElement(string name, Color color, T value, Action<T> callback) : base(name, color) { Value = value; _callback = callback; }
+        public T Value { get; private set; }
+        public virtual void SetValue(T value) { Value = value; _callback?.Invoke(value); }
     }
 
-    public sealed class FloatElement : Element
+    public sealed class BoolElement : ValueElement<bool>
     {
-        private readonly Action<float> _callback;
-        internal FloatElement(string name, Color color, float value, float increment, float min, float max, Action<float> callback) : base(name, color)
+        internal BoolElement(string name, Color color, bool value, Action<bool> callback) : base(name, color, value, callback) { }
+    }
+
+    public sealed class FloatElement : ValueElement<float>
+    {
+        internal FloatElement(string name, Color color, float value, float increment, float min, float max, Action<float> callback) : base(name, color, value, callback)
         {
-            Value = value; Increment = increment; MinValue = min; MaxValue = max; _callback = callback;
+            Increment = increment; MinValue = min; MaxValue = max;
         }
-        public float Value { get; private set; }
         public float Increment { get; }
         public float MinValue { get; }
         public float MaxValue { get; }
         /// <summary>A slider stays within its range.</summary>
-        public void SetValue(float value) { Value = Mathf.Clamp(value, MinValue, MaxValue); _callback?.Invoke(Value); }
+        public override void SetValue(float value) => base.SetValue(Mathf.Clamp(value, MinValue, MaxValue));
     }
 
-    public sealed class StringElement : Element
+    public sealed class StringElement : ValueElement<string>
     {
-        private readonly Action<string> _callback;
-        internal StringElement(string name, Color color, string value, Action<string> callback) : base(name, color) { Value = value; _callback = callback; }
-        public string Value { get; private set; }
-        public void SetValue(string value) { Value = value; _callback?.Invoke(value); }
+        internal StringElement(string name, Color color, string value, Action<string> callback) : base(name, color, value, callback) { }
     }
 
     public sealed class FunctionElement : Element
