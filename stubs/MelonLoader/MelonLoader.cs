@@ -199,9 +199,10 @@ namespace MelonLoader
             foreach (string raw in File.ReadAllLines(FilePath))
             {
                 string line = raw.Trim();
+                int equals = line.IndexOf('=');
                 if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2);
-                else if (section == identifier && line.IndexOf('=') > 0)
-                    values[line.Substring(0, line.IndexOf('=')).Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
+                else if (section == identifier && equals > 0)
+                    values[line.Substring(0, equals).Trim()] = line.Substring(equals + 1).Trim();
             }
             return values;
         }

@@ -15,8 +15,7 @@ namespace UnityEngine
 
     public sealed class Material : Object
     {
-        public Material(Shader shader) { this.shader = shader; name = shader?.name; }
-        public Shader shader { get; }
+        public Material(Shader shader) { name = shader?.name; }
     }
 
     public class Renderer : Component
@@ -93,7 +92,6 @@ namespace UnityEngine
         private MinMaxGradient _startColor = Color.white;
         private int _maxParticles = 1000;
         private bool _emissionEnabled = true;
-        private MinMaxCurve _rateOverTime = 10f;
         private ParticleSystemShapeType _shapeType = ParticleSystemShapeType.Cone;
         private float _shapeRadius = 1f;
 
@@ -148,13 +146,12 @@ namespace UnityEngine
         }
 
         /// <summary>Alive while emitting, while an emitted particle lives, or while the particles born
-        /// by the emission rate before it stopped still live.</summary>
+        /// by the emission (at Unity's default rate, which the mod keeps) before it stopped still live.</summary>
         public bool IsAlive(bool withChildren = true) => Systems(withChildren).Any(s => s.AliveSelf);
 
         private bool AliveSelf =>
             isEmitting || particleCount > 0 ||
-            (!float.IsNaN(_emitFrom) && _emissionEnabled && _rateOverTime.constantMax > 0f &&
-             Time.time < _emitUntil + _startLifetime.constantMax);
+            (!float.IsNaN(_emitFrom) && _emissionEnabled && Time.time < _emitUntil + _startLifetime.constantMax);
 
         public struct MinMaxCurve
         {
@@ -194,7 +191,6 @@ namespace UnityEngine
             private readonly ParticleSystem _s;
             internal EmissionModule(ParticleSystem system) { _s = system; }
             public bool enabled { get => _s._emissionEnabled; set => _s._emissionEnabled = value; }
-            public MinMaxCurve rateOverTime { get => _s._rateOverTime; set => _s._rateOverTime = value; }
         }
 
         public struct ShapeModule
