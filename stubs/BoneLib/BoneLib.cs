@@ -28,9 +28,8 @@ namespace BoneLib
 
     public readonly struct LevelInfo
     {
-        public LevelInfo(string title) { title_ = title; }
-        private readonly string title_;
-        public string title => title_;
+        public LevelInfo(string title) { this.title = title; }
+        public string title { get; }
     }
 
     public static class Hooking
