@@ -127,8 +127,7 @@ public class MenuTests
             {
                 float v = (float)Math.Round(min + (max - min) * (0.05 + 0.9 * (i * 37 % 70) / 70.0), 3);
                 if (v.ToString(CultureInfo.InvariantCulture) == shown) v = (float)Math.Round(v + (max - min) / 7, 3);
-                value = v.ToString(CultureInfo.InvariantCulture);
-                written = v.ToString(CultureInfo.InvariantCulture);
+                value = written = v.ToString(CultureInfo.InvariantCulture);
             }
             run.Do($"menu {path} = {value}");
             Dictionary<string, string> after = Entries(run);
