@@ -79,7 +79,7 @@ public class EffectTests
         var longer = WithBundle("Eren_TeaseFX").Run(Tease("4.5"));
         Assert.Contains("Eren_TeaseFX", longer.LastLine("EFFECTS"));
 
-        var hard = WithBundle("Eren_TeaseFX").Run(new[] { "menu External VFX/Hard Cleanup (s) = 2" }.Concat(Tease("20")).ToArray());
+        var hard = WithBundle("Eren_TeaseFX").Run(ExampleRun.Script(new[] { "menu External VFX/Hard Cleanup (s) = 2" }, Tease("20")));
         Assert.Contains("Eren_TeaseFX", hard.Line("EFFECTS"));
         Assert.DoesNotContain("Eren_TeaseFX", hard.LastLine("EFFECTS"));
     }

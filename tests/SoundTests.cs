@@ -156,7 +156,7 @@ public class SoundTests
     [Fact]
     public void Each_slot_plays_on_its_mixer_through_a_shift_and_unshift()
     {
-        var run = ExampleRun.Of(ExampleRun.Titan.Concat(new[] { "menu Debug/Keyboard Debug Keys = true", "key Y", "wait 2" }).ToArray());
+        var run = ExampleRun.Of(ExampleRun.Script(ExampleRun.Titan, new[] { "menu Debug/Keyboard Debug Keys = true", "key Y", "wait 2" }));
 
         string Mixer(string clip) => run.Line("SOUND " + clip).Split(' ').First(w => w.StartsWith("mixer=")).Substring(6);
         Assert.Equal("HardInteraction", Mixer("ETS_Bite_v4"));
