@@ -60,8 +60,8 @@ public static class Program
         if (!warehouse.HasCrate(new Barcode(worn))) warehouse.Install(new AvatarCrate(worn, worn, 1.8f, 80f, 100f));
 
         // The loader loads every mod it finds beside it.
-        foreach (string mod in new[] { "LabFusion.dll", "ImpactRagdoll.dll", "ErenTitanShifter.dll" })
-            if (File.Exists(Path.Combine(AppContext.BaseDirectory, mod))) Loader.Load(Path.Combine(AppContext.BaseDirectory, mod));
+        foreach (string mod in new[] { "LabFusion.dll", "ImpactRagdoll.dll", "ErenTitanShifter.dll" }.Select(m => Path.Combine(AppContext.BaseDirectory, m)))
+            if (File.Exists(mod)) Loader.Load(mod);
 
         AddBox("floor", new Vector3(0f, -0.5f, 0f), new Vector3(200f, 1f, 200f), false);
         SpawnPlayer(Vector3.zero, worn);
