@@ -20,7 +20,7 @@ public sealed class ExampleRun
     private Process _process;
     private readonly StringBuilder _output = new StringBuilder();
 
-    public ExampleRun(string wearing = null) : this(Path.Combine(Path.GetTempPath(), "ets-" + Guid.NewGuid().ToString("N")), wearing, AppContext.BaseDirectory) { }
+    public ExampleRun(string wearing = null) : this(NewRoot(), wearing, AppContext.BaseDirectory) { }
 
     private ExampleRun(string root, string wearing, string bin)
     {
@@ -29,6 +29,8 @@ public sealed class ExampleRun
         Wearing = wearing;
         Bin = bin;
     }
+
+    private static string NewRoot() => Path.Combine(Path.GetTempPath(), "ets-" + Guid.NewGuid().ToString("N"));
 
     /// <summary>The folder the example runs from, with the mods beside it.</summary>
     public string Bin { get; }
@@ -39,7 +41,7 @@ public sealed class ExampleRun
     /// <summary>A run from a copy of the example's folder that lacks one mod's assembly.</summary>
     public static ExampleRun Without(string assembly)
     {
-        string root = Path.Combine(Path.GetTempPath(), "ets-" + Guid.NewGuid().ToString("N"));
+        string root = NewRoot();
         string bin = Directory.CreateDirectory(Path.Combine(root, "bin")).FullName;
         foreach (string file in Directory.GetFiles(AppContext.BaseDirectory).Where(f => Path.GetFileName(f) != assembly))
             File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));

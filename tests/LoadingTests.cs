@@ -61,9 +61,8 @@ public class LoadingTests
     [Fact]
     public void Quit_detaches_the_hooks_and_the_patch()
     {
-        string root = Path.Combine(Path.GetTempPath(), "ets-" + Guid.NewGuid().ToString("N"));
-        MelonEnvironment.UserDataDirectory = Path.Combine(root, "UserData");
-        Directory.CreateDirectory(MelonEnvironment.UserDataDirectory);
+        var run = new ExampleRun();
+        MelonEnvironment.UserDataDirectory = run.UserData;
         File.WriteAllText(Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg"), "[ErenTitanShifter]\nForceShiftChancePerInjury = 1\n");
         var warehouse = new AssetWarehouse();
         warehouse.Install(new AvatarCrate("MeldaNor.ErenTitanShifting.Avatar.ErenShiftable", "Eren", 1.76f, 75f, 100f));
@@ -71,7 +70,7 @@ public class LoadingTests
         Loader.Load(Path.Combine(AppContext.BaseDirectory, "ErenTitanShifter.dll"));
         RigManager rig = Game.SpawnPlayer(Vector3.zero, "MeldaNor.ErenTitanShifting.Avatar.ErenShiftable");
         Game.LoadLevel("Test");
-        string log = Path.Combine(root, "MelonLoader", "Latest.log");
+        string log = Path.Combine(run.Root, "MelonLoader", "Latest.log");
         Assert.Contains("State -> HUMAN", File.ReadAllText(log));
 
         Loader.Quit();
