@@ -229,17 +229,17 @@ namespace ErenTitanShifter
                 try
                 {
                     if (string.Equals(label, "LEFT", System.StringComparison.Ordinal))
-                        Player.LeftController?.Haptic(TitanDeathEjectHumanHealthFraction);
+                        Player.LeftController?.Haptic(0.2f);
                     else
-                        Player.RightController?.Haptic(TitanDeathEjectHumanHealthFraction);
+                        Player.RightController?.Haptic(0.2f);
                 }
                 catch { }
             }
 
             previousTrigger = true;
             hold += UnityEngine.Time.unscaledDeltaTime;
-            // Hold time is clamped between the Human health fraction constant and 1.5 s.
-            float neededHold = UnityEngine.Mathf.Clamp(_unshiftSafeHoldSeconds.Value, TitanDeathEjectHumanHealthFraction, 1.5f);
+            // Hold time is clamped between 0.2 and 1.5 s.
+            float neededHold = UnityEngine.Mathf.Clamp(_unshiftSafeHoldSeconds.Value, 0.2f, 1.5f);
             if (hold >= neededHold)
             {
                 // Success disarms the hand, so another unshift needs a new arm cycle.
@@ -433,9 +433,9 @@ namespace ErenTitanShifter
             // finish the player before the Human swap.
             StabilizeTitanDeathEjectHealth(false);
 
-            // Retries are spaced by TitanClearanceSearchStep of real time, so a blocked unshift is
-            // reattempted rather than abandoned.
-            if (!_changingForm && UnityEngine.Time.unscaledTime - _lastTitanDeathEjectAttemptAt >= TitanClearanceSearchStep)
+            // Retries are spaced by 0.35 s of real time, so a blocked unshift is reattempted rather
+            // than abandoned.
+            if (!_changingForm && UnityEngine.Time.unscaledTime - _lastTitanDeathEjectAttemptAt >= 0.35f)
                 BeginTitanDeathEject("Titan death ejection retry");
         }
 
@@ -710,7 +710,7 @@ namespace ErenTitanShifter
             // About one pulse every 0.42 s, between 2 and 10; for 3 s that is 7 pulses.
             int pulseCount = UnityEngine.Mathf.Clamp(UnityEngine.Mathf.RoundToInt(duration / 0.42f), 2, 10);
             float remaining = UnityEngine.Mathf.Max(
-                TitanDeathEjectHumanHealthFraction,
+                0.2f,
                 duration - elapsed);
             float interval = remaining / pulseCount;
             for (int i = 0; i < pulseCount; i++)
@@ -727,7 +727,7 @@ namespace ErenTitanShifter
                     float scale = UnityEngine.Mathf.Lerp(0.78f, 1.28f, progress);
                     VfxSystem.SpawnExternal("shift_charge", pos, scale, 2.5f);
                 }
-                HapticBoth(UnityEngine.Mathf.Lerp(TitanDeathEjectHumanHealthFraction, 0.72f, progress));
+                HapticBoth(UnityEngine.Mathf.Lerp(0.2f, 0.72f, progress));
                 if (interval > 0f)
                     yield return new UnityEngine.WaitForSecondsRealtime(interval);
             }

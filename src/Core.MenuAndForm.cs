@@ -26,34 +26,27 @@ public sealed partial class Core : MelonMod
                 var red = new Color(0.90f, 0.16f, 0.12f, 1f);
                 var orange = new Color(1.00f, 0.55f, 0.18f, 1f);
                 var white = new Color(0.92f, 0.92f, 0.92f, 1f);
-                // The steelBlue red channel reuses the TitanClearanceSearchStep constant, so
-                // changing that constant also changes this color.
-                var steelBlue = new Color(TitanClearanceSearchStep, 0.72f, 1.00f, 1f);
+                var steelBlue = new Color(0.35f, 0.72f, 1.00f, 1f);
 
                 _boneMenuRoot = Page.Root.CreatePage("Eren Titan Shifter v0.7.5", red, 0, true);
 
                 Page behavior = _boneMenuRoot.CreatePage("Shift & Gestures", orange, 8, true);
                 AddBool(behavior, "Injury Shift", _injuryShiftEnabled, "Allows damage/pressure to trigger a transformation.");
                 AddBool(behavior, "Bite Requires Empty Hand", _requireEmptyHand, "Finger-bite shifting only accepts an empty hand.");
-                // Several increments and minimums reuse named constants such as
-                // TitanDeathEjectThresholdFraction. Changing those constants also changes slider
-                // steps and bounds across these pages.
-                AddFloat(behavior, "Mouth Radius (m)", _mouthRadius, TitanDeathEjectThresholdFraction, 0.05f, 0.5f, "How close the controller must be to the mouth for a bite.");
+                AddFloat(behavior, "Mouth Radius (m)", _mouthRadius, 0.01f, 0.05f, 0.5f, "How close the controller must be to the mouth for a bite.");
                 AddFloat(behavior, "Bite Hold (s)", _biteHoldSeconds, 0.02f, 0.05f, 1.0f, "How long trigger must be held near the mouth before shifting.");
                 AddFloat(behavior, "Nape Tracked Hold (s)", _napeHoldSeconds, 0.02f, 0.05f, 1.5f, "Legacy tracked nape hold timing used by the gesture logic.");
-                AddFloat(behavior, "Nape Min Side (m)", _napeBoxMinSide, TitanDeathEjectThresholdFraction, 0.02f, 0.5f, "Closest side boundary of the head-local nape box.");
-                AddFloat(behavior, "Nape Max Side (m)", _napeBoxMaxSide, TitanDeathEjectThresholdFraction, 0.05f, 0.75f, "Farthest side boundary of the head-local nape box.");
-                AddFloat(behavior, "Nape Back Start (m)", _napeBoxBackStart, TitanDeathEjectThresholdFraction, 0.02f, 0.6f, "Where the nape zone begins behind the headset.");
-                AddFloat(behavior, "Nape Back End (m)", _napeBoxBackEnd, TitanDeathEjectThresholdFraction, 0.05f, 0.9f, "How far behind the headset the nape zone extends.");
-                AddFloat(behavior, "Nape Down (m)", _napeBoxDown, TitanDeathEjectThresholdFraction, 0.05f, 0.75f, "How far below the headset the nape zone extends.");
-                AddFloat(behavior, "Nape Up (m)", _napeBoxUp, TitanDeathEjectThresholdFraction, 0.02f, 0.5f, "How far above the headset the nape zone extends.");
+                AddFloat(behavior, "Nape Min Side (m)", _napeBoxMinSide, 0.01f, 0.02f, 0.5f, "Closest side boundary of the head-local nape box.");
+                AddFloat(behavior, "Nape Max Side (m)", _napeBoxMaxSide, 0.01f, 0.05f, 0.75f, "Farthest side boundary of the head-local nape box.");
+                AddFloat(behavior, "Nape Back Start (m)", _napeBoxBackStart, 0.01f, 0.02f, 0.6f, "Where the nape zone begins behind the headset.");
+                AddFloat(behavior, "Nape Back End (m)", _napeBoxBackEnd, 0.01f, 0.05f, 0.9f, "How far behind the headset the nape zone extends.");
+                AddFloat(behavior, "Nape Down (m)", _napeBoxDown, 0.01f, 0.05f, 0.75f, "How far below the headset the nape zone extends.");
+                AddFloat(behavior, "Nape Up (m)", _napeBoxUp, 0.01f, 0.02f, 0.5f, "How far above the headset the nape zone extends.");
                 AddFloat(behavior, "Nape Grace (s)", _napeTrackingGrace, 0.05f, 0.00f, 1.5f, "Short tracking grace when the controller briefly leaves the nape zone.");
                 AddBool(behavior, "Empty Hand For Unshift", _requireEmptyHandForUnshift, "Requires an empty hand for manual nape unshift.");
                 AddBool(behavior, "Block Unshift Holding Item", _unshiftBlockWhileHoldingObject, "Prevents accidental unshift while holding/throwing an object.");
-                AddFloat(behavior, "Unshift Arm (s)", _unshiftArmSeconds, TitanDeathEjectThresholdFraction, 0.05f, 1.0f, "Time the empty hand must settle in the nape zone before arming.");
-                // The minimum here is TitanDeathEjectHumanHealthFraction, the same constant the
-                // reset uses for other defaults.
-                AddFloat(behavior, "Unshift Trigger Hold (s)", _unshiftSafeHoldSeconds, 0.02f, TitanDeathEjectHumanHealthFraction, 1.5f, "Fresh trigger hold required after the nape gesture is armed.");
+                AddFloat(behavior, "Unshift Arm (s)", _unshiftArmSeconds, 0.01f, 0.05f, 1.0f, "Time the empty hand must settle in the nape zone before arming.");
+                AddFloat(behavior, "Unshift Trigger Hold (s)", _unshiftSafeHoldSeconds, 0.02f, 0.2f, 1.5f, "Fresh trigger hold required after the nape gesture is armed.");
 
                 Page pressure = _boneMenuRoot.CreatePage("Damage & Pressure", white, 8, true);
                 AddFloat(pressure, "Pressure Per Damage", _pressurePerDamage, 0.1f, 0f, 10f, "Shift Pressure added per point of incoming damage.");
@@ -62,7 +55,7 @@ public sealed partial class Core : MelonMod
                 AddFloat(pressure, "Injury Shift Threshold", _injuryShiftThreshold, 1f, 0f, 99f, "Pressure value where injury-triggered shifting begins becoming possible.");
                 AddFloat(pressure, "Max Injury Shift Chance", _maxInjuryShiftChance, 0.02f, 0f, 1f, "Maximum pressure-based per-hit shift chance at full Shift Pressure.");
                 AddFloat(pressure, "Max Tease Chance", _teaseChanceAtMaxPressure, 0.02f, 0f, 1f, "Maximum chance of a small pre-shift electrical tease when an injury does not transform you.");
-                AddFloat(pressure, "Force Shift Chance / Hit", _forceShiftChancePerInjury, TitanDeathEjectThresholdFraction, 0f, 1f, "Direct injury lottery independent of Shift Pressure. Default is 6%. Set to 0 to disable direct force shifting.");
+                AddFloat(pressure, "Force Shift Chance / Hit", _forceShiftChancePerInjury, 0.01f, 0f, 1f, "Direct injury lottery independent of Shift Pressure. Default is 6%. Set to 0 to disable direct force shifting.");
                 AddFloat(pressure, "Force Shift Min Damage", _forceShiftMinDamage, 1f, 0f, 100f, "Minimum damage a hit must deal before it can roll the direct force-shift chance.");
                 AddBool(pressure, "Long Injury Transformation", _injuryCinematicShiftEnabled, "When an injury triggers a shift, stretches the buildup. Uses dedicated long_transform SFX / LongTransformFX VFX when present, then falls back to your existing authored tease/charge/blast/steam assets.");
                 AddFloat(pressure, "Injury Transform Length", _injuryCinematicDuration, 0.1f, 0.8f, 6f, "Approximate buildup time before the injury-triggered transformation blast.");
@@ -83,9 +76,7 @@ public sealed partial class Core : MelonMod
                 AddBool(death, "Shift Restores Full Health", _shiftRestoresFullHealth, "Immediately restores full player health when a Human -> Titan shift begins, and confirms full health after the avatar swap.");
                 AddFloat(death, "Titan Health Multiplier", _titanHealthMultiplier, 0.25f, 1f, 10f, "Default x3.0. Multiplies only the Attack Titan's native max health; Human health is untouched. This build has been around ~590 native Titan HP, so x3 is roughly ~1,770 HP. Changes while Titan are applied automatically.");
 
-                // The blue channel here also reuses a constant,
-                // TitanClearanceMaxRelocationGroundDelta.
-                Page transformationSafety = _boneMenuRoot.CreatePage("Shift Safety", new Color(0.90f, 0.78f, TitanClearanceMaxRelocationGroundDelta, 1f), 8, true);
+                Page transformationSafety = _boneMenuRoot.CreatePage("Shift Safety", new Color(0.90f, 0.78f, 0.45f, 1f), 8, true);
                 AddBool(transformationSafety, "Titan Space Check", _titanClearanceCheckEnabled, "Checks before and during Human -> Titan shifts, then re-checks immediately before the avatar swap. Blocks walls, ceilings, unstable physics supports, and late movement into unsafe space. Does not resize either avatar.");
                 AddFloat(transformationSafety, "Nearby Search Radius (m)", _titanClearanceSearchRadius, 0.05f, 0f, 3f, "If blocked, searches only this small radius for a verified safe placement. Set to 0 if you want blocked shifts to always fail with steam instead of nudging you nearby.");
                 transformationSafety.CreateFunction("Test Titan Fit", Color.white, TestTitanClearance)
@@ -141,7 +132,7 @@ public sealed partial class Core : MelonMod
                 AddBool(debug, "Keyboard Debug Keys", _debugKeysEnabled, "PC debug keys: T shifts to Titan and Y unshifts.");
                 AddBool(debug, "Rig Refresh Hard Reset", _titanRigRefreshHardReset, "Advanced. Keep ON unless diagnosing the neck workaround.");
                 AddFloat(debug, "Rig Refresh Delay (s)", _titanRigRefreshDelay, 0.02f, 0f, 1f, "Advanced. Delay after Titan swap before the stable-neck rig refresh.");
-                AddFloat(debug, "Rig Shutdown Time (s)", _titanRigRefreshShutdownSeconds, TitanDeathEjectThresholdFraction, 0.02f, 0.5f, "Advanced. Brief ShutdownRig duration used by the hard refresh.");
+                AddFloat(debug, "Rig Shutdown Time (s)", _titanRigRefreshShutdownSeconds, 0.01f, 0.02f, 0.5f, "Advanced. Brief ShutdownRig duration used by the hard refresh.");
                 debug.CreateFunction("Run Rig Refresh Now", Color.white, TestTitanRigRefreshNow)
                     .SetTooltip("While currently Titan, repeats the stable-neck rig refresh and then reapplies the arm-response assist.");
                 debug.CreateFunction("Save Preferences Now", Color.white, SavePreferencesNow)
@@ -238,8 +229,7 @@ public sealed partial class Core : MelonMod
 
         /// <summary>
         /// These values must stay in step with the defaults stated in the dialog and tooltips:
-        /// health x3, agility 1.55 and arm response x1.25. Several defaults come from shared
-        /// constants rather than literals.
+        /// health x3, agility 1.55 and arm response x1.25.
         /// </summary>
         private void ResetAllSettingsToDefaults()
         {
@@ -247,7 +237,7 @@ public sealed partial class Core : MelonMod
             {
                 _injuryShiftEnabled.Value = true;
                 _requireEmptyHand.Value = true;
-                _mouthRadius.Value = TitanDeathEjectHumanHealthFraction;
+                _mouthRadius.Value = 0.2f;
                 _biteHoldSeconds.Value = 0.28f;
                 _napeHoldSeconds.Value = 0.30f;
                 _napeBoxMinSide.Value = 0.07f;
@@ -256,12 +246,12 @@ public sealed partial class Core : MelonMod
                 _napeBoxBackEnd.Value = 0.42f;
                 _napeBoxDown.Value = 0.28f;
                 _napeBoxUp.Value = 0.18f;
-                _napeTrackingGrace.Value = TitanClearanceMaxRelocationGroundDelta;
+                _napeTrackingGrace.Value = 0.45f;
                 _requireEmptyHandForUnshift.Value = false;
                 _napeDebugLogging.Value = true;
 
                 _unshiftBlockWhileHoldingObject.Value = true;
-                _unshiftArmSeconds.Value = FusionShiftIntensifyTime;
+                _unshiftArmSeconds.Value = 0.14f;
                 _unshiftSafeHoldSeconds.Value = 0.48f;
                 _pressurePerDamage.Value = 1.8f;
                 _pressureDecayPerSecond.Value = 3.0f;
@@ -277,7 +267,7 @@ public sealed partial class Core : MelonMod
                 _steamHealingEnabled.Value = true;
                 _steamHealingRate.Value = 8f;
                 _steamHealingDelay.Value = 1.25f;
-                _steamHealingVfxScale.Value = TitanClearanceSearchStep;
+                _steamHealingVfxScale.Value = 0.35f;
                 _steamHealingVfxInterval.Value = 0.65f;
                 _shiftRestoresFullHealth.Value = true;
                 _titanHealthMultiplier.Value = 3f;
@@ -290,7 +280,7 @@ public sealed partial class Core : MelonMod
                 _debugKeysEnabled.Value = false;
                 _titanRigRefreshEnabled.Value = true;
                 _titanRigRefreshHardReset.Value = true;
-                _titanRigRefreshDelay.Value = TitanDeathEjectHumanHealthFraction;
+                _titanRigRefreshDelay.Value = 0.2f;
                 _titanRigRefreshShutdownSeconds.Value = 0.08f;
                 _titanHandlingAssistEnabled.Value = true;
                 _titanAgilityTarget.Value = 1.55f;
@@ -312,7 +302,7 @@ public sealed partial class Core : MelonMod
                 _externalVfxFollowPlayer.Value = true;
                 _externalVfxFollowMaxSeconds.Value = 3.25f;
                 _externalVfxMaxEmissionSeconds.Value = 4.5f;
-                _externalVfxCleanupGraceSeconds.Value = TitanDeathEjectHumanHealthFraction;
+                _externalVfxCleanupGraceSeconds.Value = 0.2f;
                 _externalVfxHardCleanupSeconds.Value = 14f;
                 _fusionBridgeEnabled.Value = true;
                 _fusionOnlyWhenConnected.Value = true;
@@ -372,9 +362,9 @@ public sealed partial class Core : MelonMod
             // Realtime waits keep the preview spacing independent of Time.timeScale.
             yield return new WaitForSecondsRealtime(0.22f);
             SfxSystem.Play("charge", origin, 0.7f, 1f);
-            yield return new WaitForSecondsRealtime(TitanClearanceMaxRelocationGroundDelta);
+            yield return new WaitForSecondsRealtime(0.45f);
             SfxSystem.Play("blast", origin, 0.65f, 1f);
-            SfxSystem.Play("steam", origin, TitanClearanceMaxRelocationGroundDelta, 1f);
+            SfxSystem.Play("steam", origin, 0.45f, 1f);
         }
 
         private void TestBaseVfx()

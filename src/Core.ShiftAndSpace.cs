@@ -103,8 +103,8 @@ namespace ErenTitanShifter
                 // remains positive. Restore only the player's Health object here; do not force
                 // Player_Health.isDead back to false or teleport the torso away from the seat.
                 if (_shiftRestoresFullHealth.Value && health != null &&
-                    (forceUnragdoll || health.curr_Health <= TitanDeathEjectThresholdFraction ||
-                     health.curr_Health < health.max_Health - TitanDeathEjectThresholdFraction))
+                    (forceUnragdoll || health.curr_Health <= 0.01f ||
+                     health.curr_Health < health.max_Health - 0.01f))
                 {
                     health.SetFullHealth();
                 }
@@ -149,7 +149,7 @@ namespace ErenTitanShifter
                 }
 
                 Player_Health health = GetPlayerHealth();
-                bool isDead = health != null && health.curr_Health <= TitanDeathEjectThresholdFraction;
+                bool isDead = health != null && health.curr_Health <= 0.01f;
                 bool ragdolled = IsPhysicsRigRagdolled();
 
                 if (isDead || ragdolled)
@@ -206,9 +206,9 @@ namespace ErenTitanShifter
                 return;
             }
 
-            // Healing stops within the threshold constant of maximum, so it does not keep firing
-            // tiny increments near full health.
-            if (health.curr_Health >= health.max_Health - TitanDeathEjectThresholdFraction)
+            // Healing stops within 0.01 of maximum, so it does not keep firing tiny increments near
+            // full health.
+            if (health.curr_Health >= health.max_Health - 0.01f)
             {
                 return;
             }
@@ -618,9 +618,9 @@ namespace ErenTitanShifter
                 0f,
                 3f);
             // Without ground under the player there is no height reference for the same-level
-            // rule, so the search cannot run. A radius at or below the threshold constant also
-            // turns relocation off.
-            if (!currentGroundFound || maxRadius <= TitanDeathEjectThresholdFraction)
+            // rule, so the search cannot run. A radius at or below 0.01 m also turns relocation
+            // off.
+            if (!currentGroundFound || maxRadius <= 0.01f)
             {
                 string blockerName = currentBlocker != null
                     ? currentBlocker.name
@@ -986,9 +986,8 @@ namespace ErenTitanShifter
 
         private IEnumerator CaptureTitanClearanceScaleDelayed()
         {
-            // The delay reuses the search step constant as a number of seconds. It gives the
-            // avatar's renderers time to appear before they are measured.
-            yield return new WaitForSecondsRealtime(TitanClearanceSearchStep);
+            // The delay gives the avatar's renderers time to appear before they are measured.
+            yield return new WaitForSecondsRealtime(0.35f);
             if (_form != ErenForm.Titan || BoneLib.Player.Avatar == null)
             {
                 yield break;

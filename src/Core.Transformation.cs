@@ -483,10 +483,10 @@ public sealed partial class Core : MelonMod
 
                 Core.SfxSystem.Play("charge", humanOrigin, 0.95f, 1.0f);
                 SpawnShiftYellowLight(
-                    humanOrigin + Vector3.up * TitanClearanceSearchStep,
+                    humanOrigin + Vector3.up * 0.35f,
                     16.0f,
                     12.0f,
-                    FusionShiftIntensifyTime);
+                    0.14f);
                 Core.VfxSystem.SpawnLightningBurst(humanOrigin, 1.15f, 2);
                 Core.VfxSystem.SpawnFlash(humanOrigin, 7.0f, 5.0f, 0.08f);
                 Core.VfxSystem.SpawnExternal("shift_charge", humanOrigin, 1.1f, 3.5f);
@@ -784,10 +784,10 @@ public sealed partial class Core : MelonMod
 
                     HapticBoth(Mathf.Lerp(0.16f, 0.65f, progress));
 
-                    // Each step is capped at TitanClearanceSearchStep, so safety is re-checked at
-                    // least that often during the buildup.
+                    // Each step is capped at 0.35 s, so safety is re-checked at least that often
+                    // during the buildup.
                     float step = Mathf.Min(
-                        TitanClearanceSearchStep,
+                        0.35f,
                         delay - elapsed);
 
                     if (step <= 0f)

@@ -151,9 +151,9 @@ public sealed partial class Core : MelonMod
             {
                 return;
             }
-            // Scale is clamped to TitanClearanceSearchStep..4 before deriving lightning and spark
+            // Scale is clamped to 0.35..4 before deriving lightning and spark
             // sizes.
-            scale = Mathf.Clamp(scale, TitanClearanceSearchStep, 4f);
+            scale = Mathf.Clamp(scale, 0.35f, 4f);
             SpawnLightningBurst(origin + Vector3.up * (0.12f * scale), 0.72f * scale, 3);
             SpawnSparkBurst(origin, 0.78f * scale, 18);
         }
@@ -236,10 +236,9 @@ public sealed partial class Core : MelonMod
             }
 
             var visibleBodyHeight = Mathf.Max(3.0f, bodyBounds.size.y);
-            // Radius is 42% of the larger horizontal half-extent, held between 2.5% of the height
-            // and the upper factor times the height, so wide props such as arms do not throw steam
-            // far from the torso.
-            var bodyRadius = Mathf.Clamp(Mathf.Max(bodyBounds.extents.x, bodyBounds.extents.z) * 0.42f, visibleBodyHeight * 0.025f, visibleBodyHeight * FusionShiftIntensifyTime);
+            // Radius is 42% of the larger horizontal half-extent, held between 2.5% and 14% of the
+            // height, so wide props such as arms do not throw steam far from the torso.
+            var bodyRadius = Mathf.Clamp(Mathf.Max(bodyBounds.extents.x, bodyBounds.extents.z) * 0.42f, visibleBodyHeight * 0.025f, visibleBodyHeight * 0.14f);
             // Steam grows with height. Example: a 9 m body gives 9/4.5 = 2, kept within 1.75..3.5,
             // then multiplied by baseScale and clamped to 0.25..3.
             var steamScale = Mathf.Clamp(visibleBodyHeight / 4.5f, 1.75f, 3.5f);
@@ -517,16 +516,16 @@ public sealed partial class Core : MelonMod
             }
             // Count scales with intensity and is held to 1..18 bolts.
             var actual = Mathf.Clamp(Mathf.RoundToInt(count * Intensity), 1, 18);
-            scale = Mathf.Clamp(scale, TitanClearanceSearchStep, 8f);
+            scale = Mathf.Clamp(scale, 0.35f, 8f);
             for (var index = 0; index < actual; index++)
             {
                 var direction = Random.insideUnitSphere;
                 // Bolt starts are kept above the origin by folding and shrinking the vertical
                 // offset; the extra 2.1..4.8 × scale lift makes them strike from overhead.
-                direction.y = Mathf.Abs(direction.y) * TitanClearanceSearchStep;
+                direction.y = Mathf.Abs(direction.y) * 0.35f;
                 var start = origin + direction * (1.5f * scale) + Vector3.up * Random.Range(2.1f, 4.8f) * scale;
                 var end = origin + Random.insideUnitSphere * (0.55f * scale);
-                CreateLightning(start, end, scale, Random.Range(0.07f, FusionShiftIntensifyTime));
+                CreateLightning(start, end, scale, Random.Range(0.07f, 0.14f));
             }
         }
         internal static void SpawnShockwave(Vector3 position, float scale)

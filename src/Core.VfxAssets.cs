@@ -253,8 +253,8 @@ but they will not automatically receive your local external VFX bundle.";
             {
                 GameObject root = new GameObject("ErenShift_Lightning");
                 // Segment count grows with scale, for example scale 2 gives round(10) = 10, and is
-                // capped by TitanClearanceDirections.
-                int segmented = Mathf.Clamp(Mathf.RoundToInt(7f + scale * 1.5f), 7, TitanClearanceDirections);
+                // capped at 16.
+                int segmented = Mathf.Clamp(Mathf.RoundToInt(7f + scale * 1.5f), 7, 16);
                 Vector3[] segments = new Vector3[segmented + 1];
                 Vector3 axis = end - start;
                 // When start and end coincide the bolt uses the up axis, so normalizing never sees
@@ -263,7 +263,7 @@ but they will not automatically receive your local external VFX bundle.";
                 Vector3 side = Vector3.Cross(axisNormal, Vector3.up);
                 // An axis almost parallel to up gives a near-zero cross product, so the right axis
                 // is used to build the side vector instead.
-                if (side.sqrMagnitude < TitanDeathEjectThresholdFraction) side = Vector3.Cross(axisNormal, Vector3.right);
+                if (side.sqrMagnitude < 0.01f) side = Vector3.Cross(axisNormal, Vector3.right);
                 side.Normalize();
                 Vector3 normal = Vector3.Cross(axisNormal, side).normalized;
 
@@ -324,7 +324,7 @@ but they will not automatically receive your local external VFX bundle.";
                     if (glow != null)
                     {
                         glow.startColor = new Color(1.0f, 0.58f, 0.18f, 0.36f * alpha);
-                        glow.endColor = new Color(1.0f, 0.46f, 0.08f, TitanDeathEjectHumanHealthFraction * alpha);
+                        glow.endColor = new Color(1.0f, 0.46f, 0.08f, 0.2f * alpha);
                     }
                     if (core != null)
                     {

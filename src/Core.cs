@@ -325,10 +325,7 @@ public sealed partial class Core : MelonMod
         _napeBoxBackEnd = _prefs.CreateEntry("NapeBoxBackEndMeters", 0.420f);
         _napeBoxDown = _prefs.CreateEntry("NapeBoxDownMeters", 0.280f);
         _napeBoxUp = _prefs.CreateEntry("NapeBoxUpMeters", 0.180f);
-        // The nape tracking grace defaults to TitanClearanceMaxRelocationGroundDelta, so its
-        // default is 0.45 seconds; changing that clearance constant also changes this grace
-        // default for new preference files.
-        _napeTrackingGrace = _prefs.CreateEntry("NapeTrackedGraceSeconds", TitanClearanceMaxRelocationGroundDelta);
+        _napeTrackingGrace = _prefs.CreateEntry("NapeTrackedGraceSeconds", 0.45f);
         _requireEmptyHandForUnshift = _prefs.CreateEntry("RequireEmptyHandForUnshift", false);
         _napeDebugLogging = _prefs.CreateEntry("NapeDebugLogging", true);
         _unshiftBlockWhileHoldingObject = _prefs.CreateEntry("UnshiftBlockWhileHoldingObject", true);
