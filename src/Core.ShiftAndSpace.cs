@@ -314,9 +314,12 @@ namespace ErenTitanShifter
             float learned = Mathf.Clamp(_titanClearanceLearnedScale, 0.65f, 3f);
             // The safety scale is the learned scale times the padding, clamped to 1..3. It never
             // drops below 1, so a small learned value can never shrink the probe under the
-            // reference volume. For example, learned 0.65 with padding 1.2 gives 0.78, which is
-            // raised to 1.
-            return Mathf.Clamp(Mathf.Max(1f, learned * TitanClearanceSafetyPadding), 1f, 3f);
+            // reference volume. For example, learned 0.65 with padding 1.06 gives about 0.69,
+            // which is raised to 1.
+            return Mathf.Clamp(
+                Mathf.Max(TitanClearanceSafetyMinScale, learned * TitanClearanceSafetyPadding),
+                TitanClearanceSafetyMinScale,
+                TitanClearanceSafetyMaxScale);
         }
 
         private bool TryPrepareTitanShiftSpace(string stage, bool allowRelocation, out string reason)
@@ -632,8 +635,8 @@ namespace ErenTitanShifter
             }
 
             // The ring count is the radius divided by the step, rounded up. For example, 1.35 m
-            // with a 0.5 m step gives 3 rings at 0.5, 1.0 and 1.35 m; the last ring is capped to
-            // maxRadius.
+            // with the 0.35 m step gives 4 rings at 0.35, 0.7, 1.05 and 1.35 m; the last ring is
+            // capped to maxRadius.
             int rings = Mathf.Max(1, Mathf.CeilToInt(maxRadius / TitanClearanceSearchStep));
             Collider lastBlocker = currentBlocker;
             for (int ring = 1; ring <= rings; ring++)
@@ -645,10 +648,9 @@ namespace ErenTitanShifter
                 float phaseDegrees = ring % 2 == 0 ? 0f : 11.25f;
                 for (int i = 0; i < TitanClearanceDirections; i++)
                 {
-                    // The angle divisor is hard-coded to 16 rather than TitanClearanceDirections,
-                    // so the spacing is 22.5° per direction. The 11.25° phase offset is half of
-                    // that step.
-                    float angle = (360f * i / 16f + phaseDegrees) * Mathf.Deg2Rad;
+                    // The spacing is 22.5° per direction. The 11.25° phase offset is half of that
+                    // step.
+                    float angle = (360f * i / TitanClearanceDirections + phaseDegrees) * Mathf.Deg2Rad;
                     Vector3 offset = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * radius;
                     Vector3 sampleGround = sample + offset;
                     if (!TryFindShiftGround(sampleGround, out RaycastHit groundHit))
@@ -828,7 +830,7 @@ namespace ErenTitanShifter
         private bool IsTitanClearanceVolumeFree(Vector3 ground, float scale, out Collider blocker)
         {
             blocker = null;
-            scale = Mathf.Clamp(scale, 1f, 3f);
+            scale = Mathf.Clamp(scale, TitanClearanceSafetyMinScale, TitanClearanceSafetyMaxScale);
 
             // All four capsules scale with the same factor, so the relative proportions of the
             // body stay fixed while the overall size follows the learned scale.

@@ -812,7 +812,7 @@ public sealed partial class Core : MelonMod
                     Core.FusionShiftBlastTime,
                     delay);
                 LoggerInstance.Msg(
-                    $"Fusion shift sequence: start={0f:F3}s, " +
+                    $"Fusion shift sequence: start={Core.FusionShiftStartTime:F3}s, " +
                     $"charge={Core.FusionShiftChargeTime:F3}s, " +
                     $"intensify={Core.FusionShiftIntensifyTime:F3}s, " +
                     $"blast={Core.FusionShiftBlastTime:F3}s, " +
