@@ -11,7 +11,6 @@ using Il2CppSLZ.Marrow.AI;
 
 namespace ErenTitanShifter
 {
-    // ENTRY POINT
     public sealed partial class Core : MelonMod
     {
         private void UpdateFingerBite()
@@ -387,7 +386,7 @@ namespace ErenTitanShifter
                 return false;
 
             // The threshold is a fraction of max health with a floor of the fraction itself; for
-            // max 1000 and a fraction of 0.05 it is 50, and for max 0.5 it is 0.05.
+            // max 1000 and a fraction of 0.01 it is 10, and for max 0.5 it is 0.01.
             float threshold = UnityEngine.Mathf.Max(
                 TitanDeathEjectThresholdFraction,
                 health.max_Health * TitanDeathEjectThresholdFraction);
@@ -580,7 +579,7 @@ namespace ErenTitanShifter
                 // Taking the larger of cached and live health covers a live read that already
                 // reflects this hit.
                 float knownHealth = UnityEngine.Mathf.Max(_lastObservedTitanHealth, observedHealth);
-                // Example with a threshold of 0.05: at 40 known health, a hit of 39.95 or more
+                // Example with a threshold of 0.01: at 40 known health, a hit of 39.99 or more
                 // counts as lethal and ejects before the damage resolves.
                 bool predictedLethal = knownHealth > TitanDeathEjectThresholdFraction
                     && damage >= knownHealth - TitanDeathEjectThresholdFraction;

@@ -83,9 +83,9 @@ public sealed partial class Core : MelonMod
                     .SetTooltip("Checks the current/nearby area without moving or transforming. Results and the learned Titan proxy scale are written to Latest.log.");
                 AddBool(transformationSafety, "Stable Neck Rig Refresh", _titanRigRefreshEnabled, "Default ON. After Human -> Titan swaps, performs the proven one-shot PhysicsRig reset that removes the giant-avatar neck oscillation. This is not a continuous neck/torso physics override.");
 
-                // v0.7.5: current middle-ground giant-body handling. It keeps native arm
-                // strength/mass/speed, avoids torso/neck/leg drive changes, and gives both
-                // stock and authored/custom giant arms a modest response assist.
+                // Middle-ground giant-body handling: it keeps native arm strength/mass/speed,
+                // avoids torso/neck/leg drive changes, and gives both stock and authored/custom
+                // giant arms a modest response assist.
                 Page handling = _boneMenuRoot.CreatePage("Titan Handling", new Color(0.72f, 0.82f, 0.95f, 1f), 8, true);
                 AddBool(handling, "Middle-Ground Handling", _titanHandlingAssistEnabled, "Default ON. Keeps native Titan mass, strength and speed, but uses a moderate agility target plus a light arm-response assist. No leg, torso or neck drive changes.");
                 AddFloat(handling, "Agility Target", _titanAgilityTarget, 0.05f, 0.90f, 2.25f, "Default 1.55. Higher = less boat-like whole-body response. Native giant avatars have been around ~1.0; the old aggressive setup used 2.0. Re-enter Titan after changing this.");
