@@ -860,8 +860,8 @@ namespace ErenTitanShifter
 
             // The anchor sits 0.72 × scale below the head, clamped to 0.72–4.5. For example, scale
             // 1 gives 0.72, scale 3 gives 2.16, and scale 8 gives 5.76, which is capped to 4.5.
-            float head2FeetLike = Mathf.Clamp(0.72f * Mathf.Max(1f, visualScale), 0.72f, 4.5f);
-            return Player.Head.position - Vector3.up * head2FeetLike;
+            float anchorDrop = Mathf.Clamp(0.72f * Mathf.Max(1f, visualScale), 0.72f, 4.5f);
+            return Player.Head.position - Vector3.up * anchorDrop;
         }
 
         private bool TrySwapAvatar(string barcode)

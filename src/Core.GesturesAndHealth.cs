@@ -944,9 +944,9 @@ namespace ErenTitanShifter
 
                 object value = lockField.GetValue(null);
                 // Only a bool field value is trusted as a lock reading.
-                if (value is bool)
+                if (value is bool lockValue)
                 {
-                    locked = (bool)value;
+                    locked = lockValue;
                     return true;
                 }
             }

@@ -67,14 +67,14 @@ public sealed partial class Core : MelonMod
                 pressure.CreateFunction("Test Long Transform FX", Color.white, TestLongInjuryTransformationAssets)
                     .SetTooltip("Previews long_transform.wav + LongTransformFX (or authored fallback chain) without swapping avatar.");
 
-                Page death = _boneMenuRoot.CreatePage("Healing", new Color(0.72f, 0.90f, 0.86f, 1f), 8, true);
-                AddBool(death, "Steam Healing", _steamHealingEnabled, "Gradually regenerates Eren after the post-damage delay while emitting a small reused Steam_Linger effect.");
-                AddFloat(death, "Heal Per Second", _steamHealingRate, 0.5f, 0f, 100f, "Health restored per second while steam healing is active.");
-                AddFloat(death, "Heal Delay After Hit", _steamHealingDelay, 0.1f, 0f, 10f, "How long after taking damage Eren waits before steam regeneration begins.");
-                AddFloat(death, "Healing Steam Scale", _steamHealingVfxScale, 0.05f, 0.1f, 1.25f, "Base scale of healing Steam_Linger. Titan form automatically scales each puff to avatar size and distributes steam across the body.");
-                AddFloat(death, "Steam Pulse Interval", _steamHealingVfxInterval, 0.05f, 0.15f, 3f, "Seconds between small healing-steam puffs while health is regenerating.");
-                AddBool(death, "Shift Restores Full Health", _shiftRestoresFullHealth, "Immediately restores full player health when a Human -> Titan shift begins, and confirms full health after the avatar swap.");
-                AddFloat(death, "Titan Health Multiplier", _titanHealthMultiplier, 0.25f, 1f, 10f, "Default x3.0. Multiplies only the Attack Titan's native max health; Human health is untouched. This build has been around ~590 native Titan HP, so x3 is roughly ~1,770 HP. Changes while Titan are applied automatically.");
+                Page healing = _boneMenuRoot.CreatePage("Healing", new Color(0.72f, 0.90f, 0.86f, 1f), 8, true);
+                AddBool(healing, "Steam Healing", _steamHealingEnabled, "Gradually regenerates Eren after the post-damage delay while emitting a small reused Steam_Linger effect.");
+                AddFloat(healing, "Heal Per Second", _steamHealingRate, 0.5f, 0f, 100f, "Health restored per second while steam healing is active.");
+                AddFloat(healing, "Heal Delay After Hit", _steamHealingDelay, 0.1f, 0f, 10f, "How long after taking damage Eren waits before steam regeneration begins.");
+                AddFloat(healing, "Healing Steam Scale", _steamHealingVfxScale, 0.05f, 0.1f, 1.25f, "Base scale of healing Steam_Linger. Titan form automatically scales each puff to avatar size and distributes steam across the body.");
+                AddFloat(healing, "Steam Pulse Interval", _steamHealingVfxInterval, 0.05f, 0.15f, 3f, "Seconds between small healing-steam puffs while health is regenerating.");
+                AddBool(healing, "Shift Restores Full Health", _shiftRestoresFullHealth, "Immediately restores full player health when a Human -> Titan shift begins, and confirms full health after the avatar swap.");
+                AddFloat(healing, "Titan Health Multiplier", _titanHealthMultiplier, 0.25f, 1f, 10f, "Default x3.0. Multiplies only the Attack Titan's native max health; Human health is untouched. This build has been around ~590 native Titan HP, so x3 is roughly ~1,770 HP. Changes while Titan are applied automatically.");
 
                 Page transformationSafety = _boneMenuRoot.CreatePage("Shift Safety", new Color(0.90f, 0.78f, 0.45f, 1f), 8, true);
                 AddBool(transformationSafety, "Titan Space Check", _titanClearanceCheckEnabled, "Checks before and during Human -> Titan shifts, then re-checks immediately before the avatar swap. Blocks walls, ceilings, unstable physics supports, and late movement into unsafe space. Does not resize either avatar.");

@@ -42,7 +42,7 @@ public sealed partial class Core : MelonMod
     private void PlayShiftTease()
     {
         // Pressure is on a 0–100 scale. At 50 the haptic strength is 0.365, the cue volume is
-        // 0.55, and the effect lifetime is 0.975 s.
+        // 0.55, and the effect scale is 0.975.
         HapticBoth(Mathf.Lerp(0.18f, 0.55f, _shiftPressure / 100f));
         Vector3 anchor = GetEffectAnchor(1.0f);
 
@@ -50,11 +50,11 @@ public sealed partial class Core : MelonMod
         // to tease.wav and then to procedural audio.
         SfxSystem.PlayWithFallback("shift_tease", "tease", anchor,
             Mathf.Lerp(0.35f, 0.75f, _shiftPressure / 100f));
-        float fxLifetime = 0.8f + (0.35f * (_shiftPressure / 100f));
+        float fxScale = 0.8f + (0.35f * (_shiftPressure / 100f));
         // If neither shift_tease nor tease effects can be spawned, the charge effect is used, so
         // some visual always accompanies the cue when possible.
-        if (!VfxSystem.SpawnExternalWithFallback("shift_tease", "tease", anchor, fxLifetime, 2.5f))
-            VfxSystem.SpawnExternal("shift_charge", anchor, fxLifetime, 2.5f);
+        if (!VfxSystem.SpawnExternalWithFallback("shift_tease", "tease", anchor, fxScale, 2.5f))
+            VfxSystem.SpawnExternal("shift_charge", anchor, fxScale, 2.5f);
 
         LoggerInstance.Msg($"Shift tease. Pressure={_shiftPressure:0.0}");
     }
@@ -759,8 +759,8 @@ public sealed partial class Core : MelonMod
                 float tone = Mathf.Sin(phase) * Mathf.Lerp(0.30f, 0.08f, p) + Mathf.Sin(phase * 0.49f) * 0.11f;
                 float subTone = Mathf.Sin(sub) * Mathf.Exp(-2.8f * t) * 0.42f;
                 float noise = lp * (1f - Mathf.SmoothStep(0.62f, 1f, p)) * 0.72f;
-                float transfer = Mathf.Abs(t - 0.08f);
-                float transientSnap = transfer < 0.03f ? raw * (1f - transfer / 0.03f) * 0.72f : 0f;
+                float snapOffset = Mathf.Abs(t - 0.08f);
+                float transientSnap = snapOffset < 0.03f ? raw * (1f - snapOffset / 0.03f) * 0.72f : 0f;
                 float env = 1f - Mathf.SmoothStep(0.72f, 1f, p);
                 samples[i] = SoftClip((tone + subTone + noise + transientSnap) * env);
             }

@@ -392,8 +392,8 @@ public sealed partial class Core : MelonMod
             MelonCoroutines.Start(GuardInjuryShiftAgainstDeathRagdoll());
 
         if (TryGetFusionFxSpawnable(becomingTitan,
-                                    out string fusionSpawnableKey,
-                                    out float fusionMateriaScale))
+                                    out string fusionBarcode,
+                                    out float fusionLifetimeSeconds))
         {
             // When becoming Titan the effect is anchored at human scale; when unshifting it uses
             // the Titan scale, clamped to 1..8.
@@ -402,10 +402,10 @@ public sealed partial class Core : MelonMod
             Vector3 fxOrigin = GetEffectAnchor(fxScale);
 
             if (TrySpawnFusionNetworkFx(
-                    fusionSpawnableKey,
+                    fusionBarcode,
                     fxOrigin,
                     Quaternion.identity,
-                    fusionMateriaScale,
+                    fusionLifetimeSeconds,
                     becomingTitan))
             {
                 var fusionRoutine =
@@ -525,7 +525,7 @@ public sealed partial class Core : MelonMod
             SpawnShiftYellowLight(
                 humanOrigin + Vector3.up * 0.8f,
                 injuryCinematic ? 72.0f : 64.0f,
-                injuryCinematic ? 27.0f : 27.0f,
+                27.0f,
                 0.38f);
             Core.VfxSystem.SpawnFlash(
                 humanOrigin, 30.0f, 11.0f, 0.18f);
@@ -648,13 +648,10 @@ public sealed partial class Core : MelonMod
         {
             // Capture the rig state before the swap; the replacement human
             // avatar is recovered separately in SchedulePostAvatarRigRecovery().
-            bool humanRigRagdolled = IsPhysicsRigRagdolled();
+            bool rigRagdolledAtUnshift = IsPhysicsRigRagdolled();
             bool impactOwnedRagdollAtUnshift =
                 TryGetImpactRagdollLock(out bool impactOwnedRagdoll) &&
                 impactOwnedRagdoll;
-            // This local reuses the name used for the blast flag, but it holds the ragdoll state
-            // and is used only to choose post-swap rig recovery.
-            bool externalShiftBlast = humanRigRagdolled;
             float unshiftScale =
                 Mathf.Clamp(_titanVfxScale.Value, 1.0f, 8.0f);
             Vector3 titanOrigin = GetEffectAnchor(unshiftScale);
@@ -710,7 +707,7 @@ public sealed partial class Core : MelonMod
 
             // Rig recovery is scheduled only when the old rig was ragdolled, impact-owned or
             // ejected by death; a normal unshift leaves the new rig alone.
-            if (titanDeathEject || externalShiftBlast || impactOwnedRagdollAtUnshift)
+            if (titanDeathEject || rigRagdolledAtUnshift || impactOwnedRagdollAtUnshift)
             {
                 SchedulePostAvatarRigRecovery("post-unshift: " + cause);
             }
@@ -937,7 +934,7 @@ public sealed partial class Core : MelonMod
         }
 
         // Capture the rig state before the swap.
-        bool injuryCinematicUnshift = IsPhysicsRigRagdolled();
+        bool rigRagdolledAtUnshift = IsPhysicsRigRagdolled();
         bool impactOwnedRagdollAtUnshift =
             TryGetImpactRagdollLock(out bool impactOwnedRagdoll) &&
             impactOwnedRagdoll;
@@ -976,7 +973,7 @@ public sealed partial class Core : MelonMod
 
         RefreshFormFromCurrentAvatar();
 
-        if (titanDeathEject || injuryCinematicUnshift ||
+        if (titanDeathEject || rigRagdolledAtUnshift ||
             impactOwnedRagdollAtUnshift)
         {
             SchedulePostAvatarRigRecovery(

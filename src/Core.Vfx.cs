@@ -670,7 +670,7 @@ public sealed partial class Core : MelonMod
             }
         }
 
-        private static IEnumerator ExternalVfxLifecycleRoutine(GameObject spawned, string slot, float authoredScale, float requestedSafetySeconds, ParticleSystem[] particles, AudioSource[] audioSources)
+        private static IEnumerator ExternalVfxLifecycleRoutine(GameObject spawned, string slot, float anchorScale, float requestedSafetySeconds, ParticleSystem[] particles, AudioSource[] audioSources)
         {
             if (spawned == null)
             {
@@ -705,7 +705,7 @@ public sealed partial class Core : MelonMod
                 {
                     try
                     {
-                        spawned.transform.position = GetExternalFollowPosition(slot, authoredScale, spawned.transform.position);
+                        spawned.transform.position = GetExternalFollowPosition(slot, anchorScale, spawned.transform.position);
                     }
                     catch { }
                 }

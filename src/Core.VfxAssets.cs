@@ -254,8 +254,8 @@ but they will not automatically receive your local external VFX bundle.";
                 GameObject root = new GameObject("ErenShift_Lightning");
                 // Segment count grows with scale, for example scale 2 gives round(10) = 10, and is
                 // capped at 16.
-                int segmented = Mathf.Clamp(Mathf.RoundToInt(7f + scale * 1.5f), 7, 16);
-                Vector3[] segments = new Vector3[segmented + 1];
+                int segmentCount = Mathf.Clamp(Mathf.RoundToInt(7f + scale * 1.5f), 7, 16);
+                Vector3[] segments = new Vector3[segmentCount + 1];
                 Vector3 axis = end - start;
                 // When start and end coincide the bolt uses the up axis, so normalizing never sees
                 // a zero vector.
@@ -268,9 +268,9 @@ but they will not automatically receive your local external VFX bundle.";
                 Vector3 normal = Vector3.Cross(axisNormal, side).normalized;
 
                 float jitter = 0.11f * scale;
-                for (int i = 0; i <= segmented; i++)
+                for (int i = 0; i <= segmentCount; i++)
                 {
-                    float t = (float)i / (float)segmented;
+                    float t = (float)i / segmentCount;
                     Vector3 basePoint = Vector3.Lerp(start, end, t);
                     // The sine envelope is 0 at both ends, so the bolt stays pinned to its start
                     // and end points and jitters most in the middle.
@@ -361,7 +361,7 @@ but they will not automatically receive your local external VFX bundle.";
                     float alpha = (1f - t);
                     for (int i = 0; i < 49; i++)
                     {
-                        float a = (float)i / 48f * Mathf.PI * 2f;
+                        float a = i / 48f * Mathf.PI * 2f;
                         line.SetPosition(i, position + new Vector3(Mathf.Cos(a) * radius, 0f, Mathf.Sin(a) * radius));
                     }
                     float width = Mathf.Lerp(0.11f * scale, 0.025f * scale, t);
