@@ -27,7 +27,7 @@ namespace ErenTitanShifter
             yield return new WaitForSecondsRealtime(0.05f);
 
             PhysicsRig rig = null;
-            bool pass1 = false;
+            bool firstPassSucceeded = false;
             try
             {
                 rig = BoneLib.Player.PhysicsRig;
@@ -40,7 +40,7 @@ namespace ErenTitanShifter
 
                 rig.TurnOnRig();      // switch rig back on first
                 rig.UnRagdollRig();   // then explicitly switch off ragdoll
-                pass1 = true;
+                firstPassSucceeded = true;
             }
             catch (Exception ex)
             {
@@ -49,7 +49,7 @@ namespace ErenTitanShifter
 
             // If the first pass threw, the settle pass is skipped entirely, and the flag is
             // cleared so recovery can be scheduled again.
-            if (!pass1)
+            if (!firstPassSucceeded)
             {
                 _impactRagdollRecoveryScheduled = false;
                 yield break;
